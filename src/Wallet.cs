@@ -73,6 +73,7 @@ namespace Rebirth
         {
             // Zero and negative amounts, and calls before loading, are dropped without saving.
             if (!Ready || amount <= 0) return;
+            IncomeLog.Add(amount);
             State.AddEchoes(amount);
             Save();
         }

@@ -55,6 +55,18 @@ namespace Rebirth.Uses
         private const float Cooldown = 1.0f;
         private float _readyAt;
 
+        /// <summary>A death refills the flask, so the character respawns with every charge.</summary>
+        [HarmonyLib.HarmonyPatch(typeof(Player), "OnDeath")]
+        private static class RefillOnDeath
+        {
+            private static void Postfix(Player __instance)
+            {
+                if (__instance != Player.m_localPlayer || !Wallet.Ready) return;
+                Wallet.State.FlaskLeft = Wallet.State.MaxCharges(RebirthConfig.Settings);
+                Wallet.Save();
+            }
+        }
+
         private static IEnumerator Heal(Player p, float total)
         {
             for (int i = 0; i < Ticks; i++)

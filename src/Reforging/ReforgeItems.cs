@@ -1,0 +1,86 @@
+/*
+ * Which equipped items can be reforged, the level kept in an item's custom data and the price of
+ * its next level. The price weighs the item's EpicLoot rarity where that mod is loaded; it is
+ * found at run time, as EpicMMO is.
+ */
+using System;
+using System.Linq;
+using System.Reflection;
+using Rebirth.Core;
+using Rebirth.Tombstones;
+
+namespace Rebirth.Reforging
+{
+    public static class ReforgeItems
+    {
+        private static readonly ItemDrop.ItemData.ItemType[] Gear =
+        {
+            ItemDrop.ItemData.ItemType.OneHandedWeapon, ItemDrop.ItemData.ItemType.TwoHandedWeapon, ItemDrop.ItemData.ItemType.Bow,
+            ItemDrop.ItemData.ItemType.Shield, ItemDrop.ItemData.ItemType.Helmet, ItemDrop.ItemData.ItemType.Chest,
+            ItemDrop.ItemData.ItemType.Legs, ItemDrop.ItemData.ItemType.Shoulder
+        };
+
+        private static MethodInfo _rarity;
+        private static bool _looked;
+
+        private static string PrefabOf(ItemDrop.ItemData item) => item.m_dropPrefab != null ? item.m_dropPrefab.name : item.m_shared.m_name;
+
+        public static bool CanReforge(ItemDrop.ItemData item) =>
+            item != null && item.m_shared.m_useDurability && Gear.Contains(item.m_shared.m_itemType)
+            && !RebirthConfig.ReforgeBlocked.Contains(PrefabOf(item));
+
+        public static int LevelOf(ItemDrop.ItemData item) =>
+            Reforge.Level(item.m_customData.TryGetValue(Reforge.Key, out var stored) ? stored : null);
+
+        public static void SetLevel(ItemDrop.ItemData item, int level) => item.m_customData[Reforge.Key] = Reforge.Store(level);
+
+        /// <summary>EpicLoot's rarity index (0 Magic .. 4 Mythic), or -1 without the mod or for a plain item.</summary>
+        public static int Rarity(ItemDrop.ItemData item)
+        {
+            if (!_looked)
+            {
+                _looked = true;
+                _rarity = AppDomain.CurrentDomain.GetAssemblies().Select(a => a.GetType("EpicLoot.MagicItems", false))
+                    .FirstOrDefault(t => t != null)?.GetMethod("GetRarity", new[] { typeof(ItemDrop.ItemData) });
+            }
+            return _rarity?.Invoke(null, new object[] { item }) as int? ?? -1;
+        }
+
+        /// <summary>Echoes for the next level, or -1 at the cap.</summary>
+        public static long NextCost(ItemDrop.ItemData item)
+        {
+            string prefab = PrefabOf(item);
+            int? tier = CatalogSync.ItemTiers != null && CatalogSync.ItemTiers.TryGetValue(prefab, out var t) ? t : (int?)null;
+            return Reforge.Cost(RecipeBook.Valuation.Value(prefab, 1, 1), Reforge.ItemTier(tier, Wallet.Tier), LevelOf(item),
+                Rarity(item), RebirthConfig.Settings);
+        }
+
+        private static float Stat(ItemDrop.ItemData item) => (float)Reforge.StatMultiplier(LevelOf(item), RebirthConfig.Settings);
+
+        /// <summary>A reforge level raises damage, armor, block power and max durability.</summary>
+        [HarmonyLib.HarmonyPatch(typeof(ItemDrop.ItemData), "GetDamage")]
+        private static class Damage
+        {
+            private static void Postfix(ItemDrop.ItemData __instance, ref HitData.DamageTypes __result) => __result.Modify(Stat(__instance));
+        }
+
+        [HarmonyLib.HarmonyPatch(typeof(ItemDrop.ItemData), "GetArmor")]
+        private static class Armor
+        {
+            private static void Postfix(ItemDrop.ItemData __instance, ref float __result) => __result *= Stat(__instance);
+        }
+
+        [HarmonyLib.HarmonyPatch(typeof(ItemDrop.ItemData), "GetBlockPower")]
+        private static class Block
+        {
+            private static void Postfix(ItemDrop.ItemData __instance, ref float __result) => __result *= Stat(__instance);
+        }
+
+        [HarmonyLib.HarmonyPatch(typeof(ItemDrop.ItemData), "GetMaxDurability")]
+        private static class Durability
+        {
+            private static void Postfix(ItemDrop.ItemData __instance, ref float __result) =>
+                __result *= (float)Reforge.DurabilityMultiplier(LevelOf(__instance), RebirthConfig.Settings);
+        }
+    }
+}

@@ -1,0 +1,288 @@
+/*
+ * Stand-in for the rest of the game, which can't be had here: the item and recipe database, the
+ * world (global keys, biomes, the player's spawn and respawn), graves and containers, and the
+ * screens the plugin asks about (console, menus, chat, inventory, store, map, messages).
+ */
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Linq;
+using System.Text.RegularExpressions;
+using Jotunn.Managers;
+using UnityEngine;
+using UnityEngine.UI;
+
+public class Piece : MonoBehaviour
+{
+    public class Requirement
+    {
+        public ItemDrop m_resItem;
+        public int m_amount = 1, m_amountPerLevel;
+    }
+}
+
+public class Recipe : UnityEngine.Object
+{
+    public ItemDrop m_item;
+    public int m_amount = 1;
+    public Piece.Requirement[] m_resources = new Piece.Requirement[0];
+}
+
+public class ObjectDB : MonoBehaviour
+{
+    public static ObjectDB instance;
+    public List<GameObject> m_items = new List<GameObject>();
+    public List<Recipe> m_recipes = new List<Recipe>();
+    private void Awake() => instance = this;
+    public GameObject GetItemPrefab(string name) => m_items.FirstOrDefault(i => i.name == name);
+}
+
+public static class Utils
+{
+    public static string GetPrefabName(GameObject go) => go.name.Replace("(Clone)", "");
+}
+
+public class PlayerProfile
+{
+    private readonly string _name;
+    private readonly long _id;
+    /// <summary>The character's saved custom data; every spawn of this character shares it.</summary>
+    public readonly Dictionary<string, string> m_customData = new Dictionary<string, string>();
+    public PlayerProfile(string name, long id) { _name = name; _id = id; }
+    public string GetName() => _name;
+    public long GetPlayerID() => _id;
+}
+
+public class Game : MonoBehaviour
+{
+    public static Game instance;
+    public GameObject m_playerPrefab;
+    public PlayerProfile m_profile = new PlayerProfile("Player", 1);
+    private void Awake() => instance = this;
+    private void Start() { }
+    public PlayerProfile GetPlayerProfile() => m_profile;
+
+    /// <summary>Spawns the local player from the profile, as entering the world does.</summary>
+    public Player SpawnPlayer(Vector3 position)
+    {
+        if (Player.m_localPlayer != null) ZNetScene.instance.Destroy(Player.m_localPlayer.gameObject);
+        var player = Instantiate(m_playerPrefab, position, Quaternion.identity).GetComponent<Player>();
+        player.m_customData = m_profile.m_customData;
+        Player.m_localPlayer = player;
+        var zdo = player.GetComponent<ZNetView>()?.GetZDO();
+        zdo?.Set(ZDOVars.s_playerID, m_profile.GetPlayerID());
+        var peer = ZNet.instance?.GetPeer(ZRoutedRpc.instance.LocalPeerID);
+        if (peer != null && zdo != null) peer.m_characterID = zdo.m_uid;
+        typeof(Player).GetMethod("OnSpawned", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).Invoke(player, null);
+        return player;
+    }
+
+    public void RequestRespawn(float delay) => StartCoroutine(Respawn(delay));
+
+    private IEnumerator Respawn(float delay)
+    {
+        yield return new WaitForSeconds(delay);
+        SpawnPlayer(Vector3.zero);
+    }
+}
+
+public class ZoneSystem : MonoBehaviour
+{
+    public static ZoneSystem instance;
+    private readonly HashSet<string> _keys = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+    private void Awake() => instance = this;
+    public List<string> GetGlobalKeys() => _keys.ToList();
+    public bool GetGlobalKey(string key) => _keys.Contains(key);
+    public void SetGlobalKey(string key) => _keys.Add(key);
+}
+
+public class Heightmap : MonoBehaviour
+{
+    public enum Biome { None = 0, Meadows = 1, Swamp = 2, Mountain = 4, BlackForest = 8, Plains = 16, AshLands = 32, DeepNorth = 64, Ocean = 256, Mistlands = 512 }
+
+    /// <summary>The stand-in world is one biome at a time, wherever one stands.</summary>
+    public static Biome s_worldBiome = Biome.Meadows;
+    public static Biome FindBiome(Vector3 point) => s_worldBiome;
+}
+
+public class Container : MonoBehaviour
+{
+    public string m_name = "Container";
+    public int m_width = 8, m_height = 4;
+    private Inventory m_inventory;
+    private ZNetView m_nview;
+
+    private void Awake()
+    {
+        m_nview = GetComponent<ZNetView>();
+        m_inventory = new Inventory(m_name, null, m_width, m_height);
+        var saved = m_nview?.GetZDO()?.GetByteArray(ZDOVars.s_items);
+        if (saved != null) m_inventory.Load(new ZPackage(saved));
+        m_inventory.m_onChanged = Save;
+    }
+
+    public Inventory GetInventory() => m_inventory;
+
+    private void Save()
+    {
+        if (m_nview == null || !m_nview.IsValid()) return;
+        var pkg = new ZPackage();
+        m_inventory.Save(pkg);
+        m_nview.GetZDO().Set(ZDOVars.s_items, pkg.GetArray());
+    }
+}
+
+public class TombStone : MonoBehaviour
+{
+    public string m_text = "$piece_tombstone";
+    public ZNetView m_nview;
+    public Container m_container;
+
+    private void Awake()
+    {
+        m_nview = GetComponent<ZNetView>();
+        m_container = GetComponent<Container>();
+    }
+
+    private void Update()
+    {
+        if (m_nview != null && m_nview.IsValid()) UpdateDespawn(Time.deltaTime);
+    }
+
+    public void Setup(string ownerName, long ownerUID)
+    {
+        m_nview.GetZDO().Set(ZDOVars.s_ownerName, ownerName);
+        m_nview.GetZDO().Set(ZDOVars.s_owner, ownerUID);
+    }
+
+    public string GetOwnerName() => m_nview.GetZDO().GetString(ZDOVars.s_ownerName, "");
+    public bool IsOwner() => m_nview.GetZDO().GetLong(ZDOVars.s_owner, 0L) == Game.instance.GetPlayerProfile().GetPlayerID();
+
+    public string GetHoverText() =>
+        Localization.instance.Localize(m_text + " " + GetOwnerName() + "\n[<color=yellow><b>$KEY_Use</b></color>] $piece_container_open");
+
+    /// <summary>Opens the grave; an empty one is gone once its owner has emptied it.</summary>
+    public bool Interact(Humanoid character, bool hold, bool alt)
+    {
+        if (hold) return false;
+        InventoryGui.instance.Show(m_container);
+        return true;
+    }
+
+    private void UpdateDespawn(float dt)
+    {
+        if (m_container.GetInventory().NrOfItems() == 0 && m_nview.IsOwner() && InventoryGui.instance?.m_currentContainer != m_container)
+            ZNetScene.instance.Destroy(gameObject);
+    }
+}
+
+public class Fireplace : MonoBehaviour
+{
+    public GameObject m_enabledObject;
+}
+
+public class MessageHud : MonoBehaviour
+{
+    public enum MessageType { TopLeft = 1, Center = 2 }
+    public static MessageHud instance;
+    /// <summary>Every message shown; the host prints them.</summary>
+    public static Action<MessageType, string> Shown = (t, m) => System.Console.WriteLine($"[{t}] {m}");
+    public readonly List<string> m_messages = new List<string>();
+    private void Awake() => instance = this;
+
+    public void ShowMessage(MessageType type, string text)
+    {
+        m_messages.Add(text);
+        Shown(type, text);
+    }
+}
+
+public class Localization
+{
+    public static Localization instance = new Localization();
+    private readonly Dictionary<string, string> _words = new Dictionary<string, string>
+    {
+        ["KEY_Use"] = "E", ["KEY_AltPlace"] = "Left Shift", ["piece_container_open"] = "Open", ["piece_tombstone"] = "Grave"
+    };
+
+    public void AddWord(string key, string word) => _words[key] = word;
+    public string Localize(string text) =>
+        Regex.Replace(text ?? "", @"\$([A-Za-z0-9_]+)", m => _words.TryGetValue(m.Groups[1].Value, out var w) ? w : m.Value);
+}
+
+/// <summary>The game's console: typed lines run the registered commands.</summary>
+public class Console : MonoBehaviour
+{
+    public static Console instance;
+    public static Action<string> Output = System.Console.WriteLine;
+    public static bool s_visible;
+    private void Awake() => instance = this;
+    public static bool IsVisible() => s_visible;
+    public void Print(string text) => Output(text);
+
+    public bool TryRunCommand(string line)
+    {
+        var parts = line.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+        var cmd = parts.Length == 0 ? null : CommandManager.Instance.CustomCommands.FirstOrDefault(c => c.Name == parts[0].ToLowerInvariant());
+        if (cmd == null) { Print("Unknown command: " + line); return false; }
+        cmd.Run(parts.Skip(1).ToArray());
+        return true;
+    }
+}
+
+public static class Menu { public static bool s_visible; public static bool IsVisible() => s_visible; }
+public static class TextInput { public static bool IsVisible() => false; }
+public static class StoreGui { public static bool IsVisible() => false; }
+public static class Minimap { public static bool IsOpen() => false; }
+
+public class Chat : MonoBehaviour
+{
+    public static Chat instance;
+    public bool m_focus;
+    private void Awake() => instance = this;
+    public bool HasFocus() => m_focus;
+}
+
+/// <summary>The inventory screen: Tab opens and closes it, Escape closes it; an open container shows a Take all button.</summary>
+public class InventoryGui : MonoBehaviour
+{
+    public static InventoryGui instance;
+    public Container m_currentContainer;
+    private GameObject _panel;
+    private bool _visible;
+    private void Awake() => instance = this;
+    public static bool IsVisible() => instance != null && instance._visible;
+
+    private void Update()
+    {
+        if (Input.GetKeyDown(KeyCode.Tab)) { if (_visible) Hide(); else Show(null); }
+        else if (Input.GetKeyDown(KeyCode.Escape)) Hide();
+    }
+
+    public void Show(Container container)
+    {
+        _visible = true;
+        m_currentContainer = container;
+        if (_panel != null) Destroy(_panel);
+        var gui = GUIManager.Instance;
+        _panel = gui.CreateWoodpanel(gui.CustomGUIFront.transform, Vector2.zero, Vector2.zero, Vector2.zero, 600, 400, false);
+        var player = Player.m_localPlayer;
+        string Items(Inventory inv) => string.Join(", ", inv.GetAllItems().Select(i => $"{Localization.instance.Localize(i.m_shared.m_name)} x{i.m_stack}{(i.m_equipped ? " (equipped)" : "")}"));
+        if (player != null) gui.CreateText("Inventory: " + Items(player.GetInventory()), _panel.transform, Vector2.zero, Vector2.zero, Vector2.zero, gui.AveriaSerifBold, 16, Color.white, false, Color.black, 600, 60, false);
+        if (container == null) return;
+        gui.CreateText("Container: " + Items(container.GetInventory()), _panel.transform, Vector2.zero, Vector2.zero, Vector2.zero, gui.AveriaSerifBold, 16, Color.white, false, Color.black, 600, 60, false);
+        gui.CreateButton("Take all", _panel.transform, Vector2.zero, Vector2.zero, Vector2.zero, 100, 30).GetComponent<Button>().onClick.AddListener(() =>
+        {
+            foreach (var i in container.GetInventory().GetAllItems().ToList())
+                if (player.GetInventory().AddItem(i.Clone())) container.GetInventory().RemoveItem(i);
+            Show(container);
+        });
+    }
+
+    public void Hide()
+    {
+        _visible = false;
+        m_currentContainer = null;
+        if (_panel != null) Destroy(_panel);
+    }
+}
