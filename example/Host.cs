@@ -12,6 +12,7 @@ using System.Text.RegularExpressions;
 using BepInEx;
 using Jotunn.Managers;
 using Rebirth;
+using Rebirth.Core;
 using UnityEngine;
 using UnityEngine.UI;
 
@@ -110,7 +111,6 @@ namespace Example
 
         private static void BuildObjectDB()
         {
-            var T = typeof(ItemDrop.ItemData.ItemType);
             var wood = Item("Wood", "Wood", ItemDrop.ItemData.ItemType.Material, 2, 50);
             var iron = Item("Iron", "Iron", ItemDrop.ItemData.ItemType.Material, 1, 30);
             var leather = Item("LeatherScraps", "Leather scraps", ItemDrop.ItemData.ItemType.Material, 0.5f, 50);
@@ -197,11 +197,19 @@ namespace Example
             UnityEngine.Object.FindObjectsOfType<TombStone>().Where(t => Vector3.Distance(t.transform.position, Me.transform.position) < 5f)
                 .OrderBy(t => Vector3.Distance(t.transform.position, Me.transform.position)).FirstOrDefault();
 
+        /// <summary>The bosses whose world key is not their own name.</summary>
+        private static readonly System.Collections.Generic.Dictionary<string, string> BossKey = new System.Collections.Generic.Dictionary<string, string>
+        {
+            ["gd_king"] = "defeated_gdking", ["SeekerQueen"] = "defeated_queen"
+        };
+
         /// <summary>Spawns a creature in front of the player and fights it to death with the right-hand weapon.</summary>
         public static string Kill(string prefab, int stars)
         {
             var creature = new GameObject(prefab + "(Clone)").AddComponent<Character>();
             creature.m_level = stars + 1;
+            creature.m_defeatSetGlobalKey = Balance.BossKeys.FirstOrDefault(k => k == "defeated_" + prefab.ToLowerInvariant()
+                || BossKey.TryGetValue(prefab, out var key) && key == k) ?? "";
             creature.m_health = 100f * (stars + 1);
             creature.transform.position = Me.transform.position + Vector3.forward;
             var weapon = Me.GetRightItem();
@@ -253,7 +261,7 @@ namespace Example
                     var m = Regex.Match(rest, @"^(.*?)(?:\s+#(\d+))?$");
                     if (!Click(m.Groups[1].Value, m.Groups[2].Success ? int.Parse(m.Groups[2].Value) : 1)) Out($"No enabled button '{m.Groups[1].Value}' on screen.");
                     break;
-                case "screen": Out(Screen()); break;
+                case "screen": Engine.Tick(Frame); Out(Screen()); break;
                 case "look": Out(GraveInFront() is TombStone g ? Plain(g.GetHoverText()) : "No grave in front."); break;
                 case "use":
                 case "altuse":

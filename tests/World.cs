@@ -34,6 +34,10 @@ namespace Rebirth.Tests
         public static void Fresh(long echoes = 0)
         {
             if (Me.IsDead()) Host.Wait(4f);
+            foreach (var t in UnityEngine.Object.FindObjectsOfType<TombStone>()) ZNetScene.instance.Destroy(t.gameObject);
+            ZoneSystem.instance.ResetGlobalKeys();
+            Heightmap.s_worldBiome = Heightmap.Biome.Meadows;
+            Host.SpawnPlayer();
             Wallet.Restore(new Dictionary<string, string> { ["Rebirth.Echoes"] = echoes.ToString(), ["Rebirth.Migrated"] = "1", ["Rebirth.DiscoveredBiomes"] = "-1" });
             EpicMMOSystem.LevelSystem.Instance.ResetLevel();
             UI.EchoShop.Close();

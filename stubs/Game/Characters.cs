@@ -221,6 +221,8 @@ public class Character : MonoBehaviour
     public float m_health = 100;
     protected float m_maxHealth = 100;
     public HitData m_lastHit;
+    /// <summary>The world key a boss sets when it dies.</summary>
+    public string m_defeatSetGlobalKey = "";
     protected bool m_dead;
 
     public float GetHealth() => m_health;
@@ -246,7 +248,11 @@ public class Character : MonoBehaviour
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    protected virtual void OnDeath() => ZNetScene.instance.Destroy(gameObject);
+    protected virtual void OnDeath()
+    {
+        if (m_defeatSetGlobalKey != "") ZoneSystem.instance.SetGlobalKey(m_defeatSetGlobalKey);
+        ZNetScene.instance.Destroy(gameObject);
+    }
 }
 
 public class Humanoid : Character
@@ -271,6 +277,16 @@ public class Humanoid : Character
         }
         foreach (var i in m_inventory.GetAllItems())
             i.m_equipped = i == m_rightItem || i == m_leftItem || i == m_chestItem || i == m_legItem || i == m_helmetItem;
+    }
+
+    public void UnequipItem(ItemDrop.ItemData item)
+    {
+        if (m_rightItem == item) m_rightItem = null;
+        if (m_leftItem == item) m_leftItem = null;
+        if (m_chestItem == item) m_chestItem = null;
+        if (m_legItem == item) m_legItem = null;
+        if (m_helmetItem == item) m_helmetItem = null;
+        item.m_equipped = false;
     }
 
     public void UnequipAllItems()
@@ -346,6 +362,7 @@ public class Player : Humanoid
     {
         if (this != m_localPlayer || m_dead) return;
         if (Input.GetKeyDown(KeyCode.Space)) Dodge(transform.forward);
+        UpdateFood(Time.deltaTime, false);
         m_stamina = Math.Min(m_maxStamina, m_stamina + 5 * Time.deltaTime);
     }
 

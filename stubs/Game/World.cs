@@ -94,6 +94,7 @@ public class ZoneSystem : MonoBehaviour
     public List<string> GetGlobalKeys() => _keys.ToList();
     public bool GetGlobalKey(string key) => _keys.Contains(key);
     public void SetGlobalKey(string key) => _keys.Add(key);
+    public void ResetGlobalKeys() => _keys.Clear();
 }
 
 public class Heightmap : MonoBehaviour
@@ -243,7 +244,7 @@ public class Chat : MonoBehaviour
     public bool HasFocus() => m_focus;
 }
 
-/// <summary>The inventory screen: Tab opens and closes it, Escape closes it; an open container shows a Take all button.</summary>
+/// <summary>The inventory screen: Tab opens and closes it, Escape closes it. Clicking an item equips or unequips it; an open container shows a Take all button.</summary>
 public class InventoryGui : MonoBehaviour
 {
     public static InventoryGui instance;
@@ -257,6 +258,7 @@ public class InventoryGui : MonoBehaviour
     {
         if (Input.GetKeyDown(KeyCode.Tab)) { if (_visible) Hide(); else Show(null); }
         else if (Input.GetKeyDown(KeyCode.Escape)) Hide();
+        else if (_visible) Show(m_currentContainer);
     }
 
     public void Show(Container container)
@@ -267,15 +269,24 @@ public class InventoryGui : MonoBehaviour
         var gui = GUIManager.Instance;
         _panel = gui.CreateWoodpanel(gui.CustomGUIFront.transform, Vector2.zero, Vector2.zero, Vector2.zero, 600, 400, false);
         var player = Player.m_localPlayer;
-        string Items(Inventory inv) => string.Join(", ", inv.GetAllItems().Select(i => $"{Localization.instance.Localize(i.m_shared.m_name)} x{i.m_stack}{(i.m_equipped ? " (equipped)" : "")}"));
-        if (player != null) gui.CreateText("Inventory: " + Items(player.GetInventory()), _panel.transform, Vector2.zero, Vector2.zero, Vector2.zero, gui.AveriaSerifBold, 16, Color.white, false, Color.black, 600, 60, false);
+        string Name(ItemDrop.ItemData i) => Localization.instance.Localize(i.m_shared.m_name);
+        string Items(Inventory inv) => string.Join(", ", inv.GetAllItems().Select(i => $"{Name(i)} x{i.m_stack}{(i.m_equipped ? " (equipped)" : "")}"));
+        Button Button(string label, Action click)
+        {
+            var b = gui.CreateButton(label, _panel.transform, Vector2.zero, Vector2.zero, Vector2.zero, 100, 30).GetComponent<Button>();
+            b.onClick.AddListener(() => { click(); Show(m_currentContainer); });
+            return b;
+        }
+        if (player == null) return;
+        gui.CreateText("Inventory: " + Items(player.GetInventory()), _panel.transform, Vector2.zero, Vector2.zero, Vector2.zero, gui.AveriaSerifBold, 16, Color.white, false, Color.black, 600, 60, false);
+        foreach (var item in player.GetInventory().GetAllItems().Where(i => i.IsEquipable()))
+            Button(Name(item), () => { if (item.m_equipped) player.UnequipItem(item); else player.EquipItem(item); });
         if (container == null) return;
         gui.CreateText("Container: " + Items(container.GetInventory()), _panel.transform, Vector2.zero, Vector2.zero, Vector2.zero, gui.AveriaSerifBold, 16, Color.white, false, Color.black, 600, 60, false);
-        gui.CreateButton("Take all", _panel.transform, Vector2.zero, Vector2.zero, Vector2.zero, 100, 30).GetComponent<Button>().onClick.AddListener(() =>
+        Button("Take all", () =>
         {
             foreach (var i in container.GetInventory().GetAllItems().ToList())
                 if (player.GetInventory().AddItem(i.Clone())) container.GetInventory().RemoveItem(i);
-            Show(container);
         });
     }
 
