@@ -79,7 +79,9 @@ namespace Rebirth.Tests
             W.Fresh();
             try
             {
+                var settings = RebirthConfig.Settings;
                 Host.Join();
+                Assert.NotSame(settings, RebirthConfig.Settings);
                 Assert.False(ZNet.instance.IsServer());
                 Host.SpawnPlayer();
                 Assert.True(CatalogSync.IsFinal);

@@ -22,7 +22,7 @@ namespace Rebirth.Tests
             MessageHud.Shown = (t, m) => Messages.Add(m);
             global::Console.Output = Console.Add;
             Host.Out = Out.Add;
-            Host.Start(Dir);
+            Host.Start(Dir, epicLoot: true);
             StartLog = Log.ToList();
         }
 

@@ -261,6 +261,7 @@ public class Humanoid : Character
     public ItemDrop.ItemData m_rightItem, m_leftItem, m_chestItem, m_legItem, m_helmetItem, m_hiddenRightItem, m_hiddenLeftItem;
 
     public Inventory GetInventory() => m_inventory;
+    protected internal override void OnCloned() => m_inventory = new Inventory("Inventory", null, 8, 4);
     public ItemDrop.ItemData GetRightItem() => m_rightItem;
     public ItemDrop.ItemData GetLeftItem() => m_leftItem;
 
