@@ -76,7 +76,7 @@ namespace Rebirth.Core
         public double UnderReqDamage = 0.7;
         public double UnderReqStamina = 1.3;
         public double UnderReqBlock = 0.7;
-        public double ScaleMax = 0.5;
+        public double ScaleMax = 1;
         public double TwoHandFactor = 1.5;
         public double TierGuessTolerance = 0.1;
         public double LoadBase = 30;

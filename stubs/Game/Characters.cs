@@ -107,7 +107,6 @@ public class ItemDrop : MonoBehaviour
         [MethodImpl(MethodImplOptions.NoInlining)]
         public float GetBlockPower(float skillFactor) => (m_shared.m_blockPower + Math.Max(0, m_quality - 1) * m_shared.m_blockPowerPerLevel) * (1 + skillFactor * 0.5f);
 
-        public float GetWeight() => m_shared.m_weight * m_stack;
         public bool IsWeapon() => m_shared.m_itemType == ItemType.OneHandedWeapon || m_shared.m_itemType == ItemType.TwoHandedWeapon || m_shared.m_itemType == ItemType.Bow;
         public bool IsEquipable() => IsWeapon() || m_shared.m_itemType >= ItemType.Shield && m_shared.m_itemType != ItemType.Ammo && m_shared.m_itemType != ItemType.Trophy && m_shared.m_itemType != ItemType.Misc;
     }

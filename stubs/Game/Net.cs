@@ -142,7 +142,6 @@ public class ZPackage
 
     public byte[] GetArray() => _stream.ToArray();
     public void Write(int v) => _w.Write(v);
-    public void Write(uint v) => _w.Write(v);
     public void Write(long v) => _w.Write(v);
     public void Write(float v) => _w.Write(v);
     public void Write(bool v) => _w.Write(v);
@@ -150,7 +149,6 @@ public class ZPackage
     public void Write(byte[] v) { _w.Write(v.Length); _w.Write(v); }
     public void Write(ZDOID v) { _w.Write(v.UserID); _w.Write(v.ID); }
     public int ReadInt() => _r.ReadInt32();
-    public uint ReadUInt() => _r.ReadUInt32();
     public long ReadLong() => _r.ReadInt64();
     public float ReadSingle() => _r.ReadSingle();
     public bool ReadBool() => _r.ReadBoolean();

@@ -47,8 +47,6 @@ namespace UnityEngine
             go.Wake();
             return go;
         }
-
-        public static GameObject Instantiate(GameObject original) => Instantiate(original, original.transform.position, original.transform.rotation);
     }
 
     public class GameObject : Object
@@ -102,8 +100,6 @@ namespace UnityEngine
 
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) =>
             Tree().Where(g => includeInactive || g.activeInHierarchy).SelectMany(g => g._components.OfType<T>()).ToArray();
-
-        public T GetComponentInChildren<T>() => GetComponentsInChildren<T>().FirstOrDefault();
 
         internal IEnumerable<GameObject> Tree() =>
             new[] { this }.Concat(transform.children.SelectMany(c => c.gameObject.Tree()));
@@ -194,8 +190,6 @@ namespace UnityEngine
             Engine.Step(this, r);
             return new Coroutine();
         }
-
-        public void StopAllCoroutines() => routines.Clear();
     }
 
     internal class Routine
@@ -330,7 +324,6 @@ namespace UnityEngine
         private static readonly HashSet<KeyCode> Down = new HashSet<KeyCode>(), Held = new HashSet<KeyCode>();
 
         public static void Press(KeyCode k) { Down.Add(k); Held.Add(k); }
-        public static void Release(KeyCode k) => Held.Remove(k);
         public static bool GetKeyDown(KeyCode k) => Down.Contains(k);
         public static bool GetKey(KeyCode k) => Held.Contains(k);
 
