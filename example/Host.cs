@@ -12,7 +12,6 @@ using System.Text.RegularExpressions;
 using BepInEx;
 using Jotunn.Managers;
 using Rebirth;
-using Rebirth.Core;
 using UnityEngine;
 using UnityEngine.UI;
 
@@ -197,10 +196,11 @@ namespace Example
             UnityEngine.Object.FindObjectsOfType<TombStone>().Where(t => Vector3.Distance(t.transform.position, Me.transform.position) < 5f)
                 .OrderBy(t => Vector3.Distance(t.transform.position, Me.transform.position)).FirstOrDefault();
 
-        /// <summary>The bosses whose world key is not their own name.</summary>
+        /// <summary>The world key each boss sets when it dies, as the game's creatures carry it.</summary>
         private static readonly System.Collections.Generic.Dictionary<string, string> BossKey = new System.Collections.Generic.Dictionary<string, string>
         {
-            ["gd_king"] = "defeated_gdking", ["SeekerQueen"] = "defeated_queen"
+            ["Eikthyr"] = "defeated_eikthyr", ["gd_king"] = "defeated_gdking", ["Bonemass"] = "defeated_bonemass", ["Dragon"] = "defeated_dragon",
+            ["GoblinKing"] = "defeated_goblinking", ["SeekerQueen"] = "defeated_queen", ["Fader"] = "defeated_fader"
         };
 
         /// <summary>Spawns a creature in front of the player and fights it to death with the right-hand weapon.</summary>
@@ -208,8 +208,7 @@ namespace Example
         {
             var creature = new GameObject(prefab + "(Clone)").AddComponent<Character>();
             creature.m_level = stars + 1;
-            creature.m_defeatSetGlobalKey = Balance.BossKeys.FirstOrDefault(k => k == "defeated_" + prefab.ToLowerInvariant()
-                || BossKey.TryGetValue(prefab, out var key) && key == k) ?? "";
+            creature.m_defeatSetGlobalKey = BossKey.TryGetValue(prefab, out var key) ? key : "";
             creature.m_health = 100f * (stars + 1);
             creature.transform.position = Me.transform.position + Vector3.forward;
             var weapon = Me.GetRightItem();
