@@ -49,13 +49,13 @@ namespace Example
             SpawnPlayer();
         }
 
-        /// <summary>Joins the server in this process as a client: this process becomes another peer.</summary>
-        public static void Join()
+        /// <summary>Joins the server in this process as a client (this process becomes another peer), or becomes the server again.</summary>
+        public static void Join(bool client = true)
         {
-            ZRoutedRpc.instance = new ZRoutedRpc(ClientPeer, ServerPeer);
-            ZNet.instance.m_peers.Add(new ZNetPeer { m_uid = ClientPeer });
+            ZRoutedRpc.instance = new ZRoutedRpc(client ? ClientPeer : ServerPeer, ServerPeer);
+            if (client) ZNet.instance.m_peers.Add(new ZNetPeer { m_uid = ClientPeer });
             typeof(Game).GetMethod("Start", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(Game.instance, null);
-            SynchronizationManager.Synchronized();
+            if (client) SynchronizationManager.Synchronized();
         }
 
         /// <summary>The local player enters the world with a sword, a shield and a tunic equipped and some wood.</summary>

@@ -89,8 +89,7 @@ namespace Rebirth.Tests
             }
             finally
             {
-                ZRoutedRpc.instance = new ZRoutedRpc(1, 1);
-                typeof(Game).GetMethod("Start", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).Invoke(Game.instance, null);
+                Host.Join(false);
                 Host.SpawnPlayer();
             }
         }

@@ -11,8 +11,7 @@ namespace Rebirth.EchoLevel
     {
         public static double Load(ItemDrop.ItemData item)
         {
-            string prefab = item.m_dropPrefab != null ? item.m_dropPrefab.name : item.m_shared.m_name;
-            return CatalogSync.EquipLoad != null && CatalogSync.EquipLoad.Items.TryGetValue(prefab, out var load) ? load : item.m_shared.m_weight;
+            return CatalogSync.EquipLoad != null && CatalogSync.EquipLoad.Items.TryGetValue(WeaponRules.PrefabOf(item), out var load) ? load : item.m_shared.m_weight;
         }
 
         public static double Current(Player player) =>

@@ -32,7 +32,7 @@ namespace Rebirth.EchoLevel
             _medians = null;
         }
 
-        private static string PrefabOf(ItemDrop.ItemData item) => item.m_dropPrefab != null ? item.m_dropPrefab.name : item.m_shared.m_name;
+        internal static string PrefabOf(ItemDrop.ItemData item) => item.m_dropPrefab != null ? item.m_dropPrefab.name : item.m_shared.m_name;
 
         /// <summary>The damage family: the skill's name, Shield for blocking and Magic for either magic.</summary>
         public static string Family(ItemDrop.ItemData item)

@@ -7,6 +7,7 @@ using System;
 using System.Linq;
 using System.Reflection;
 using Rebirth.Core;
+using Rebirth.EchoLevel;
 using Rebirth.Tombstones;
 
 namespace Rebirth.Reforging
@@ -23,11 +24,9 @@ namespace Rebirth.Reforging
         private static MethodInfo _rarity;
         private static bool _looked;
 
-        private static string PrefabOf(ItemDrop.ItemData item) => item.m_dropPrefab != null ? item.m_dropPrefab.name : item.m_shared.m_name;
-
         public static bool CanReforge(ItemDrop.ItemData item) =>
             item != null && item.m_shared.m_useDurability && Gear.Contains(item.m_shared.m_itemType)
-            && !RebirthConfig.ReforgeBlocked.Contains(PrefabOf(item));
+            && !RebirthConfig.ReforgeBlocked.Contains(WeaponRules.PrefabOf(item));
 
         public static int LevelOf(ItemDrop.ItemData item) =>
             Reforge.Level(item.m_customData.TryGetValue(Reforge.Key, out var stored) ? stored : null);
@@ -49,7 +48,7 @@ namespace Rebirth.Reforging
         /// <summary>Echoes for the next level, or -1 at the cap.</summary>
         public static long NextCost(ItemDrop.ItemData item)
         {
-            string prefab = PrefabOf(item);
+            string prefab = WeaponRules.PrefabOf(item);
             int? tier = CatalogSync.ItemTiers != null && CatalogSync.ItemTiers.TryGetValue(prefab, out var t) ? t : (int?)null;
             return Reforge.Cost(RecipeBook.Valuation.Value(prefab, 1, 1), Reforge.ItemTier(tier, Wallet.Tier), LevelOf(item),
                 Rarity(item), RebirthConfig.Settings);
