@@ -21,8 +21,9 @@ namespace Rebirth.Income
             if (bit == 0 || (st.DiscoveredBiomes & bit) != 0) return;
             st.DiscoveredBiomes |= bit;
             double reward = Balance.DiscoveryReward(bit, st.Rebirths, RebirthConfig.Settings);
-            Wallet.Save();
-            Wallet.Earn(reward);
+            // Earn saves the new bit with the reward; a biome that pays nothing is saved here.
+            if (reward > 0) Wallet.Earn(reward);
+            else Wallet.Save();
             p.Message(MessageHud.MessageType.Center, $"Discovered {(Heightmap.Biome)bit}: +{reward:N0} Echoes");
         }
     }
