@@ -19,7 +19,7 @@ namespace Example
 {
     public static class Host
     {
-        public const float Frame = 0.1f;
+        public const float Frame = 0.02f;
         private const long ServerPeer = 1, ClientPeer = 2;
         private static GameObject _prefabs;
 
@@ -139,7 +139,7 @@ namespace Example
         private static GameObject PlayerPrefab()
         {
             var grave = Prefab("Player_tombstone", typeof(ZNetView), typeof(Container), typeof(TombStone));
-            var player = Prefab("Player", typeof(ZNetView), typeof(Player));
+            var player = Prefab("Player", typeof(ZNetView), typeof(Animator), typeof(ZSyncAnimation), typeof(Player));
             player.GetComponent<Player>().m_tombstone = grave;
             return player;
         }
@@ -239,7 +239,7 @@ namespace Example
         {
             var body = Me;
             body.Damage(new HitData { m_damage = new HitData.DamageTypes { m_blunt = 1e6f } });
-            for (int i = 0; i < 100 && Me == body; i++) Engine.Tick(Frame);
+            for (float t = 0; t < 10f && Me == body; t += Frame) Engine.Tick(Frame);
         }
 
         /// <summary>One typed line. Returns false for quit.</summary>

@@ -1,5 +1,7 @@
 // Jobs 5, 6, 7, 17 and 18: earning Echoes, death and the grave, the flask, the Echo Level in play.
+using System.Globalization;
 using System.Linq;
+using System.Text.RegularExpressions;
 using Example;
 using Rebirth.Core;
 using Rebirth.Tombstones;
@@ -139,12 +141,28 @@ namespace Rebirth.Tests
             Assert.Equal(10 * 0.7f, W.Me.GetLeftItem().GetBlockPower(0), 3);
             CatalogSync.ItemTiers.Remove("ShieldWood");
             EchoLevel.WeaponRules.Reset();
-            W.Run("setattr Fortitude 5");
-            CatalogSync.EquipLoad.Items["ArmorLeatherChest"] = 20;
-            W.Run("press Space");
-            Assert.Equal("roll 0.88 s, 2.40 m, invincible 0.32 s, stamina 14.0", W.Me.m_lastDodge);
-            CatalogSync.EquipLoad.Items["ArmorLeatherChest"] = 40;
-            W.Run("wait 3", "press Space");
+        }
+
+        [Fact]
+        public void TheEquipLoadShapesTheRollOrRefusesIt()
+        {
+            W.Fresh();
+            double[] Roll(double chest)
+            {
+                CatalogSync.EquipLoad.Items["ArmorLeatherChest"] = chest;
+                W.Run("wait 3", "press Space", "wait 1");
+                return Regex.Matches(W.Last(W.Messages), @"\d+\.\d+").Select(m => double.Parse(m.Value, CultureInfo.InvariantCulture)).ToArray();
+            }
+            var medium = Roll(12);
+            Assert.Equal(new[] { 0.7, 3, 0.4, 10 }, medium);
+            var light = Roll(3);
+            var heavy = Roll(20);
+            Assert.Equal(3 * S.LightRollDistance, light[1], 2);
+            Assert.Equal(10 * S.LightRollStamina, light[3], 2);
+            Assert.Equal(3 * S.HeavyRollDistance, heavy[1], 2);
+            Assert.Equal(10 * S.HeavyRollStamina, heavy[3], 2);
+            Assert.True(light[0] < medium[0] && light[2] > medium[2] && heavy[0] > medium[0] && heavy[2] < medium[2]);
+            Roll(40);
             Assert.Equal("Too heavy to roll", W.Last(W.Messages));
             CatalogSync.EquipLoad.Items.Remove("ArmorLeatherChest");
         }

@@ -134,7 +134,7 @@ namespace Rebirth.Tests
             Assert.True(Host.Click("Reforge", 2));
             Assert.Equal(100_000 - price, Wallet.State.Echoes);
             Assert.Equal(damage * 1.05f, sword.GetDamage().GetTotalDamage(), 3);
-            Assert.Equal(durability * 1.1f, sword.GetMaxDurability(), 3);
+            Assert.Equal(durability * 1.1f, sword.GetMaxDurability(sword.m_quality), 3);
             Assert.Equal(sword.GetMaxDurability(), sword.m_durability);
             ReforgeItems.SetLevel(sword, S.ReforgeMaxLevel);
             W.Tab("Reforge");

@@ -2,8 +2,10 @@
  * What the Echo Level does to the character in play, one patch on each game method that computes
  * the value: Vitality, Fortitude and rebirths raise the food sums behind max health and stamina,
  * Fortitude the carry weight; an equipped item's scaling changes its damage, attack stamina and
- * block power; the equip load shapes or forbids a roll.
+ * block power (each patch on the long form, which the short one calls); the equip load shapes
+ * or forbids a roll.
  */
+using System.Linq;
 using HarmonyLib;
 using Rebirth.Core;
 
@@ -44,7 +46,7 @@ namespace Rebirth.EchoLevel
             }
         }
 
-        [HarmonyPatch(typeof(ItemDrop.ItemData), "GetDamage")]
+        [HarmonyPatch(typeof(ItemDrop.ItemData), "GetDamage", typeof(int), typeof(float))]
         private static class Damage
         {
             private static void Postfix(ItemDrop.ItemData __instance, ref HitData.DamageTypes __result)
@@ -64,7 +66,7 @@ namespace Rebirth.EchoLevel
             }
         }
 
-        [HarmonyPatch(typeof(ItemDrop.ItemData), "GetBlockPower")]
+        [HarmonyPatch(typeof(ItemDrop.ItemData), "GetBlockPower", typeof(int), typeof(float))]
         private static class Block
         {
             private static void Postfix(ItemDrop.ItemData __instance, ref float __result)
@@ -74,36 +76,74 @@ namespace Rebirth.EchoLevel
             }
         }
 
-        /// <summary>The roll takes the load's factors for its length of the call; an overload forbids it.</summary>
-        [HarmonyPatch(typeof(Player), "Dodge")]
+        /// <summary>
+        /// The roll takes the load's factors: an overload refuses it at Dodge; Stamina scales what
+        /// it costs; once it starts, Speed sets how fast its animation plays, Distance scales its
+        /// root motion and Invincible how long after its start the roll's own mortal event may end
+        /// the invincibility.
+        /// </summary>
+        [HarmonyPatch]
         private static class Roll
         {
-            private static bool Prefix(Player __instance, out float[] __state)
+            private static RollFactors? _roll;
+            private static float _start, _invincible;
+
+            private static RollFactors Factors(Player p)
             {
-                __state = null;
-                if (!Local(__instance)) return true;
                 var s = RebirthConfig.Settings;
-                var r = EquipLoad.Roll(EquipLoad.Classify(LoadTracker.Current(__instance), LoadTracker.Max(), s), s);
-                if (!r.CanRoll)
-                {
-                    __instance.Message(MessageHud.MessageType.Center, "Too heavy to roll");
-                    return false;
-                }
-                __state = new[] { __instance.m_dodgeSpeed, __instance.m_dodgeDistance, __instance.m_dodgeInvincibleTime, __instance.m_dodgeStaminaUsage };
-                __instance.m_dodgeSpeed *= (float)r.Speed;
-                __instance.m_dodgeDistance *= (float)r.Distance;
-                __instance.m_dodgeInvincibleTime *= (float)r.Invincible;
-                __instance.m_dodgeStaminaUsage *= (float)r.Stamina;
-                return true;
+                return EquipLoad.Roll(EquipLoad.Classify(LoadTracker.Current(p), LoadTracker.Max(), s), s);
             }
 
-            private static void Postfix(Player __instance, float[] __state)
+            [HarmonyPrefix, HarmonyPatch(typeof(Player), "Dodge")]
+            private static bool Queue(Player __instance)
             {
-                if (__state == null) return;
-                __instance.m_dodgeSpeed = __state[0];
-                __instance.m_dodgeDistance = __state[1];
-                __instance.m_dodgeInvincibleTime = __state[2];
-                __instance.m_dodgeStaminaUsage = __state[3];
+                if (!Local(__instance) || Factors(__instance).CanRoll) return true;
+                __instance.Message(MessageHud.MessageType.Center, "Too heavy to roll");
+                return false;
+            }
+
+            [HarmonyPostfix, HarmonyPatch(typeof(Player), "GetDodgeStaminaUse")]
+            private static void Stamina(Player __instance, ref float __result)
+            {
+                if (Local(__instance)) __result *= (float)Factors(__instance).Stamina;
+            }
+
+            [HarmonyPrefix, HarmonyPatch(typeof(Player), "UpdateDodge")]
+            private static void Before(Player __instance, out bool __state) => __state = __instance.m_dodgeInvincible;
+
+            [HarmonyPostfix, HarmonyPatch(typeof(Player), "UpdateDodge")]
+            private static void After(Player __instance, bool __state)
+            {
+                if (!Local(__instance)) return;
+                if (!__state && __instance.m_dodgeInvincible)
+                {
+                    var r = Factors(__instance);
+                    _roll = r;
+                    _start = UnityEngine.Time.time;
+                    __instance.m_zanim.SetSpeed((float)r.Speed);
+                    var mortal = __instance.m_animator.GetCurrentAnimatorClipInfo(0)
+                        .SelectMany(c => c.clip.events).FirstOrDefault(e => e.functionName == "OnDodgeMortal");
+                    _invincible = mortal != null ? mortal.time * (float)r.Invincible : -1f;
+                }
+                else if (_roll != null && !__instance.InDodge())
+                {
+                    _roll = null;
+                    __instance.m_dodgeInvincible = false;
+                    __instance.m_zanim.SetSpeed(1f);
+                }
+                else if (_roll != null && _invincible >= 0 && UnityEngine.Time.time - _start >= _invincible)
+                    __instance.m_dodgeInvincible = false;
+            }
+
+            /// <summary>The event comes at the mortal time over Speed; it waits when Invincible asks for longer.</summary>
+            [HarmonyPrefix, HarmonyPatch(typeof(Player), "OnDodgeMortal")]
+            private static bool Mortal(Player __instance) =>
+                _roll == null || _invincible < 0 || __instance != Player.m_localPlayer || _roll.Value.Invincible * _roll.Value.Speed <= 1;
+
+            [HarmonyPrefix, HarmonyPatch(typeof(Character), "AddRootMotion")]
+            private static void Move(Character __instance, ref UnityEngine.Vector3 vel)
+            {
+                if (_roll != null && __instance == Player.m_localPlayer) vel *= (float)_roll.Value.Distance;
             }
         }
     }

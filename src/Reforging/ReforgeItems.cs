@@ -56,26 +56,26 @@ namespace Rebirth.Reforging
 
         private static float Stat(ItemDrop.ItemData item) => (float)Reforge.StatMultiplier(LevelOf(item), RebirthConfig.Settings);
 
-        /// <summary>A reforge level raises damage, armor, block power and max durability.</summary>
-        [HarmonyLib.HarmonyPatch(typeof(ItemDrop.ItemData), "GetDamage")]
+        /// <summary>A reforge level raises damage, armor, block power and max durability, each on its long form.</summary>
+        [HarmonyLib.HarmonyPatch(typeof(ItemDrop.ItemData), "GetDamage", typeof(int), typeof(float))]
         private static class Damage
         {
             private static void Postfix(ItemDrop.ItemData __instance, ref HitData.DamageTypes __result) => __result.Modify(Stat(__instance));
         }
 
-        [HarmonyLib.HarmonyPatch(typeof(ItemDrop.ItemData), "GetArmor")]
+        [HarmonyLib.HarmonyPatch(typeof(ItemDrop.ItemData), "GetArmor", typeof(int), typeof(float))]
         private static class Armor
         {
             private static void Postfix(ItemDrop.ItemData __instance, ref float __result) => __result *= Stat(__instance);
         }
 
-        [HarmonyLib.HarmonyPatch(typeof(ItemDrop.ItemData), "GetBlockPower")]
+        [HarmonyLib.HarmonyPatch(typeof(ItemDrop.ItemData), "GetBlockPower", typeof(int), typeof(float))]
         private static class Block
         {
             private static void Postfix(ItemDrop.ItemData __instance, ref float __result) => __result *= Stat(__instance);
         }
 
-        [HarmonyLib.HarmonyPatch(typeof(ItemDrop.ItemData), "GetMaxDurability")]
+        [HarmonyLib.HarmonyPatch(typeof(ItemDrop.ItemData), "GetMaxDurability", typeof(int))]
         private static class Durability
         {
             private static void Postfix(ItemDrop.ItemData __instance, ref float __result) =>

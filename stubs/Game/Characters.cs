@@ -90,22 +90,28 @@ public class ItemDrop : MonoBehaviour
             return c;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
-        public float GetMaxDurability() => m_shared.m_maxDurability + Math.Max(0, m_quality - 1) * m_shared.m_durabilityPerLevel;
+        /// <summary>The short forms only call the long ones, as the game's do.</summary>
+        public float GetMaxDurability() => GetMaxDurability(m_quality);
+        public HitData.DamageTypes GetDamage() => GetDamage(m_quality, 0f);
+        public float GetArmor() => GetArmor(m_quality, 0f);
+        public float GetBlockPower(float skillFactor) => GetBlockPower(m_quality, skillFactor);
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public HitData.DamageTypes GetDamage()
+        public float GetMaxDurability(int quality) => m_shared.m_maxDurability + Math.Max(0, quality - 1) * m_shared.m_durabilityPerLevel;
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public HitData.DamageTypes GetDamage(int quality, float worldLevel)
         {
             var d = m_shared.m_damages;
-            d.Add(m_shared.m_damagesPerLevel, Math.Max(0, m_quality - 1));
+            d.Add(m_shared.m_damagesPerLevel, Math.Max(0, quality - 1));
             return d;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public float GetArmor() => m_shared.m_armor + Math.Max(0, m_quality - 1) * m_shared.m_armorPerLevel;
+        public float GetArmor(int quality, float worldLevel) => m_shared.m_armor + Math.Max(0, quality - 1) * m_shared.m_armorPerLevel;
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public float GetBlockPower(float skillFactor) => (m_shared.m_blockPower + Math.Max(0, m_quality - 1) * m_shared.m_blockPowerPerLevel) * (1 + skillFactor * 0.5f);
+        public float GetBlockPower(int quality, float skillFactor) => (m_shared.m_blockPower + Math.Max(0, quality - 1) * m_shared.m_blockPowerPerLevel) * (1 + skillFactor * 0.5f);
 
         public bool IsWeapon() => m_shared.m_itemType == ItemType.OneHandedWeapon || m_shared.m_itemType == ItemType.TwoHandedWeapon || m_shared.m_itemType == ItemType.Bow;
         public bool IsEquipable() => IsWeapon() || m_shared.m_itemType >= ItemType.Shield && m_shared.m_itemType != ItemType.Ammo && m_shared.m_itemType != ItemType.Trophy && m_shared.m_itemType != ItemType.Misc;
@@ -213,8 +219,17 @@ public class Inventory
     }
 }
 
+/// <summary>Drives the character's Animator: triggers and the speed its animations play at.</summary>
+public class ZSyncAnimation : MonoBehaviour
+{
+    public void SetTrigger(string name) => GetComponent<Animator>()?.SetTrigger(name);
+    public void SetSpeed(float speed) { var a = GetComponent<Animator>(); if (a != null) a.speed = speed; }
+}
+
 public class Character : MonoBehaviour
 {
+    public ZSyncAnimation m_zanim;
+    public Animator m_animator;
     public string m_name = "";
     public int m_level = 1;
     public float m_health = 100;
@@ -230,6 +245,16 @@ public class Character : MonoBehaviour
     public int GetLevel() => m_level;
     public bool IsDead() => m_dead;
     public Vector3 GetCenterPoint() => transform.position + Vector3.up;
+
+    protected virtual void Awake()
+    {
+        m_zanim = GetComponent<ZSyncAnimation>();
+        m_animator = GetComponent<Animator>();
+    }
+
+    /// <summary>The animation's root motion moves the character this frame.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void AddRootMotion(Vector3 vel) => transform.position += vel * Time.deltaTime;
 
     public void Heal(float hp, bool showText = true)
     {
@@ -304,9 +329,16 @@ public class Player : Humanoid
     public float m_baseHP = 25, m_baseStamina = 50, m_maxCarryWeight = 300;
     public float m_stamina = 50;
     protected float m_maxStamina = 50, m_maxEitr;
-    public float m_dodgeStaminaUsage = 10, m_dodgeDistance = 3, m_dodgeSpeed = 1, m_dodgeInvincibleTime = 0.4f;
-    /// <summary>What the last roll did: its length in seconds, distance, invincible time and stamina.</summary>
-    public string m_lastDodge = "";
+    public float m_dodgeStaminaUsage = 10;
+    public bool m_dodgeInvincible;
+    private float m_queuedDodgeTimer;
+    private Vector3 m_queuedDodgeDir;
+    /// <summary>The roll as the game's animation plays it at speed 1: 0.7 s, 3 m forward, mortal again at 0.4 s.</summary>
+    private static readonly AnimationClip DodgeClip = new AnimationClip("dodge", 0.7f, Vector3.forward * (3f / 0.7f),
+        new AnimationEvent { time = 0.4f, functionName = "OnDodgeMortal" });
+    /// <summary>What the stand-in measures of the roll playing: start, where from, stamina, invincible time.</summary>
+    private float _rollStart = -1, _rollStamina, _rollInvincible;
+    private Vector3 _rollFrom;
 
     public float GetMaxStamina() => m_maxStamina;
     public float GetStamina() => m_stamina;
@@ -341,29 +373,73 @@ public class Player : Humanoid
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    protected void OnSpawned()
+    protected void OnSpawned(bool spawnValkyrie)
     {
         UpdateFood(0, true);
         m_health = m_maxHealth;
         m_stamina = m_maxStamina;
     }
 
+    protected override void Awake()
+    {
+        base.Awake();
+        if (m_animator != null) m_animator.triggers["dodge"] = DodgeClip;
+    }
+
+    /// <summary>Only queues the roll; UpdateDodge starts it.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Dodge(Vector3 dodgeDir)
     {
-        if (m_dead || m_stamina < m_dodgeStaminaUsage) return;
-        m_stamina -= m_dodgeStaminaUsage;
-        transform.position += dodgeDir * m_dodgeDistance;
-        m_lastDodge = $"roll {0.7f / m_dodgeSpeed:0.00} s, {m_dodgeDistance:0.00} m, invincible {m_dodgeInvincibleTime:0.00} s, stamina {m_dodgeStaminaUsage:0.0}";
-        Message(MessageHud.MessageType.TopLeft, m_lastDodge);
+        m_queuedDodgeTimer = 0.5f;
+        m_queuedDodgeDir = dodgeDir;
     }
+
+    public bool InDodge() => m_animator != null && m_animator.GetCurrentAnimatorClipInfo(0).Any(c => c.clip == DodgeClip);
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public float GetDodgeStaminaUse() => m_dodgeStaminaUsage;
+
+    /// <summary>Starts a queued roll when the player is alive, not rolling and has the stamina.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void UpdateDodge(float dt)
+    {
+        m_queuedDodgeTimer -= dt;
+        if (m_queuedDodgeTimer <= 0 || m_dead || InDodge()) return;
+        float stamina = GetDodgeStaminaUse();
+        if (m_stamina < stamina) return;
+        m_queuedDodgeTimer = 0;
+        m_dodgeInvincible = true;
+        m_zanim.SetTrigger("dodge");
+        m_stamina -= stamina;
+        (_rollStart, _rollFrom, _rollStamina, _rollInvincible) = (Time.time, transform.position, stamina, -1);
+    }
+
+    /// <summary>The roll animation's event: the player can be hit again.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void OnDodgeMortal() => m_dodgeInvincible = false;
 
     private void Update()
     {
         if (this != m_localPlayer || m_dead) return;
+        bool rolling = InDodge();
+        m_animator?.Play(Time.deltaTime);
+        if (rolling) AddRootMotion(m_animator.velocity);
         if (Input.GetKeyDown(KeyCode.Space)) Dodge(transform.forward);
+        UpdateDodge(Time.deltaTime);
+        MeasureRoll();
         UpdateFood(Time.deltaTime, false);
         m_stamina = Math.Min(m_maxStamina, m_stamina + 5 * Time.deltaTime);
+    }
+
+    /// <summary>When a roll ends, tells its real time, distance, invincible time and stamina.</summary>
+    private void MeasureRoll()
+    {
+        if (_rollStart < 0) return;
+        if (!m_dodgeInvincible && _rollInvincible < 0) _rollInvincible = Time.time - _rollStart;
+        if (InDodge()) return;
+        Message(MessageHud.MessageType.TopLeft, $"roll {Time.time - _rollStart:0.00} s, {Vector3.Distance(_rollFrom, transform.position):0.00} m, " +
+                                                $"invincible {Math.Max(0, _rollInvincible):0.00} s, stamina {_rollStamina:0.0}");
+        _rollStart = -1;
     }
 
     /// <summary>The body's items go into a grave, then the game respawns the player.</summary>

@@ -98,6 +98,13 @@ namespace UnityEngine
 
         public T GetComponent<T>() => _components.OfType<T>().FirstOrDefault();
 
+        /// <summary>Calls the method of that name on every component that has one.</summary>
+        internal void SendMessage(string methodName)
+        {
+            foreach (var c in _components.ToList())
+                c.GetType().GetMethod(methodName, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null)?.Invoke(c, null);
+        }
+
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) =>
             Tree().Where(g => includeInactive || g.activeInHierarchy).SelectMany(g => g._components.OfType<T>()).ToArray();
 
@@ -199,6 +206,60 @@ namespace UnityEngine
         public bool Done;
     }
 
+    public class AnimationEvent
+    {
+        public float time { get; set; }
+        public string functionName { get; set; }
+    }
+
+    /// <summary>A clip: its length at speed 1, its root's speed and the events that call a method of its GameObject.</summary>
+    public class AnimationClip : Object
+    {
+        public float length { get; }
+        public Vector3 averageSpeed { get; }
+        public AnimationEvent[] events { get; set; }
+
+        internal AnimationClip(string name, float length, Vector3 averageSpeed, params AnimationEvent[] events)
+        {
+            this.name = name; this.length = length; this.averageSpeed = averageSpeed; this.events = events;
+        }
+    }
+
+    public struct AnimatorClipInfo
+    {
+        public AnimationClip clip { get; internal set; }
+    }
+
+    /// <summary>Plays the clip a trigger names at speed; Play advances it by one frame, calls the events it passes and gives the root's velocity.</summary>
+    public class Animator : Behaviour
+    {
+        internal Dictionary<string, AnimationClip> triggers = new Dictionary<string, AnimationClip>();
+        private AnimationClip _clip;
+        private float _time;
+        public float speed { get; set; } = 1f;
+        public Vector3 velocity { get; private set; }
+
+        public void SetTrigger(string name)
+        {
+            if (triggers.TryGetValue(name, out var clip)) { _clip = clip; _time = 0f; }
+        }
+
+        public AnimatorClipInfo[] GetCurrentAnimatorClipInfo(int layerIndex) =>
+            _clip == null ? new AnimatorClipInfo[0] : new[] { new AnimatorClipInfo { clip = _clip } };
+
+        internal void Play(float dt)
+        {
+            velocity = Vector3.zero;
+            if (_clip == null) return;
+            var clip = _clip;
+            float from = _time, to = _time + dt * speed;
+            if (to > clip.length - 1e-4f) { to = clip.length; _clip = null; }
+            _time = to;
+            velocity = clip.averageSpeed * (dt > 0 ? (to - from) / dt : 0f);
+            foreach (var e in clip.events.Where(e => e.time > from && e.time <= to + 1e-4f)) gameObject.SendMessage(e.functionName);
+        }
+    }
+
     public class Coroutine { }
 
     public class WaitForSeconds
@@ -247,6 +308,7 @@ namespace UnityEngine
     public static class Engine
     {
         internal static readonly List<MonoBehaviour> Behaviours = new List<MonoBehaviour>();
+        private static double _clock;
         private static readonly Dictionary<(Type, string), MethodInfo> Methods = new Dictionary<(Type, string), MethodInfo>();
 
         /// <summary>Where an exception thrown in a component goes; the frame goes on.</summary>
@@ -276,8 +338,7 @@ namespace UnityEngine
         public static void Tick(float dt)
         {
             Time.deltaTime = dt;
-            Time.time += dt;
-            Time.realtimeSinceStartup += dt;
+            Time.time = Time.realtimeSinceStartup = (float)(_clock += dt);
             foreach (var mb in Behaviours.ToList())
             {
                 if (mb.destroyed || !mb.enabled || !mb.gameObject.activeInHierarchy) continue;

@@ -73,7 +73,7 @@ public class Game : MonoBehaviour
         zdo?.Set(ZDOVars.s_playerID, m_profile.GetPlayerID());
         var peer = ZNet.instance?.GetPeer(ZRoutedRpc.instance.LocalPeerID);
         if (peer != null && zdo != null) peer.m_characterID = zdo.m_uid;
-        typeof(Player).GetMethod("OnSpawned", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).Invoke(player, null);
+        typeof(Player).GetMethod("OnSpawned", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).Invoke(player, new object[] { false });
         return player;
     }
 
@@ -147,7 +147,7 @@ public class TombStone : MonoBehaviour
 
     private void Update()
     {
-        if (m_nview != null && m_nview.IsValid()) UpdateDespawn(Time.deltaTime);
+        if (m_nview != null && m_nview.IsValid()) UpdateDespawn();
     }
 
     public void Setup(string ownerName, long ownerUID)
@@ -170,7 +170,7 @@ public class TombStone : MonoBehaviour
         return true;
     }
 
-    private void UpdateDespawn(float dt)
+    private void UpdateDespawn()
     {
         if (m_container.GetInventory().NrOfItems() == 0 && m_nview.IsOwner() && InventoryGui.instance?.m_currentContainer != m_container)
             ZNetScene.instance.Destroy(gameObject);
