@@ -22,6 +22,7 @@ namespace Example
         public const float Frame = 0.02f;
         private const long ServerPeer = 1, ClientPeer = 2;
         private static GameObject _prefabs;
+        private static bool _epicLoot;
 
         public static Player Me => Player.m_localPlayer;
 
@@ -30,7 +31,7 @@ namespace Example
         {
             Paths.ConfigPath = configPath;
             if (epicMmo) Assembly.Load("EpicMMO");
-            if (epicLoot) Assembly.Load("EpicLoot");
+            if (_epicLoot = epicLoot) Assembly.Load("EpicLoot");
             ZDOMan.instance = new ZDOMan();
             ZRoutedRpc.instance = new ZRoutedRpc(ServerPeer, ServerPeer);
             _prefabs = new GameObject("Prefabs");
@@ -65,6 +66,8 @@ namespace Example
             var inv = p.GetInventory();
             foreach (var name in new[] { "SwordIron", "ShieldWood", "ArmorLeatherChest" }) p.EquipItem(inv.AddItem(ObjectDB.instance.GetItemPrefab(name), 1));
             inv.AddItem(ObjectDB.instance.GetItemPrefab("Wood"), 20);
+            // With EpicLoot the shield is an Epic item: the mod keeps a magic item's rarity in its custom data.
+            if (_epicLoot) p.GetLeftItem().m_customData["EpicLoot.Rarity"] = "Epic";
             Engine.Tick(Frame);
             return p;
         }

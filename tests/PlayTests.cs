@@ -86,7 +86,7 @@ namespace Rebirth.Tests
             Assert.Contains("Holds 500 Echoes", W.Last(W.Out));
             W.Run("use");
             Assert.Equal(500 - toll, Wallet.State.Echoes);
-            Assert.Equal(150, EpicMMOSystem.LevelSystem.Instance.GetExp());
+            Assert.Equal(150, EpicMMOSystem.LevelSystem.Instance.getCurrentExp());
             Assert.NotNull(InventoryGui.instance.m_currentContainer);
             long reward = Tombstone.SacrificeReward(RecipeBook.ValueOf(grave.m_container.GetInventory()), 0, S);
             W.Run("altuse");

@@ -13,6 +13,14 @@ namespace Rebirth.Tests
         private static BalanceSettings S => RebirthConfig.Settings;
         private static EpicMMOSystem.LevelSystem Mmo => EpicMMOSystem.LevelSystem.Instance;
 
+        /// <summary>The XP mod's points, which only its own window reads and spends.</summary>
+        private static int Points(string field, int? set = null)
+        {
+            var f = typeof(EpicMMOSystem.LevelSystem).GetField(field, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+            if (set != null) f.SetValue(Mmo, set.Value);
+            return (int)f.GetValue(Mmo);
+        }
+
         [Fact]
         public void TheShopOpensFromTheInventoryWithItsTabsAndClosingClearsStaging()
         {
@@ -89,20 +97,21 @@ namespace Rebirth.Tests
             Mmo.AddExp(10_000_000);
             Host.Click("Rebirth");
             Assert.True(Host.Click("Buy", 1));
-            Assert.Equal(1, Mmo.GetLevel());
+            Assert.Equal(1, Mmo.getLevel());
             Assert.Equal(1, Wallet.State.Rebirths);
             Assert.Contains("Rebirth  1/10", Host.Screen());
             Mmo.AddExp(5000);
-            Mmo.SpendPoints(5);
+            Points("_freePoints", 15);                  // 5 of the 20 points spent in the mod's window
+            Points("_spentPoints", 5);
             Assert.True(Host.Click("Buy", 1));
-            Assert.Equal(0, Mmo.SpentPoints);
-            Assert.Equal(20, Mmo.FreePoints);
+            Assert.Equal(0, Points("_spentPoints"));
+            Assert.Equal(20, Points("_freePoints"));
             Wallet.State.LostXp = 50;
             Wallet.State.LostXpBuyable = true;
             Host.Click("Rebirth");
-            long echoes = Wallet.State.Echoes, exp = Mmo.GetExp();
+            long echoes = Wallet.State.Echoes, exp = Mmo.getCurrentExp();
             Assert.True(Host.Click("Buy", 2));
-            Assert.Equal(exp + 50, Mmo.GetExp());
+            Assert.Equal(exp + 50, Mmo.getCurrentExp());
             Assert.Equal(echoes - Shop.Cost(Purchase.BuyBack, Wallet.State, 0, S), Wallet.State.Echoes);
 
             var xp = typeof(Plugin).GetProperty("Xp");
@@ -139,10 +148,8 @@ namespace Rebirth.Tests
             ReforgeItems.SetLevel(sword, S.ReforgeMaxLevel);
             W.Tab("Reforge");
             Assert.Contains("[Max] (disabled)", Host.Screen());
-            var shield = W.Me.GetLeftItem();
-            long plain = ReforgeItems.NextCost(shield);
-            shield.m_customData[EpicLoot.MagicItems.RarityKey] = "2";
-            Assert.Equal((long)System.Math.Round(plain * S.ReforgeRarityFactor[2]), ReforgeItems.NextCost(shield));
+            var plainShield = ObjectDB.instance.GetItemPrefab("ShieldWood").GetComponent<ItemDrop>().m_itemData;
+            Assert.Equal((long)System.Math.Round(ReforgeItems.NextCost(plainShield) * S.ReforgeRarityFactor[2]), ReforgeItems.NextCost(W.Me.GetLeftItem()));
             var blocklist = Plugin.Instance.Config["2 - Balance (synced from server)", "ReforgeBlocklist"];
             blocklist.BoxedValue = "ShieldWood";
             Assert.DoesNotContain("+0 Wood shield", W.Tab("Reforge"));

@@ -39,7 +39,7 @@ namespace Rebirth.Tests
             Heightmap.s_worldBiome = Heightmap.Biome.Meadows;
             Host.SpawnPlayer();
             Wallet.Restore(new Dictionary<string, string> { ["Rebirth.Echoes"] = echoes.ToString(), ["Rebirth.Migrated"] = "1", ["Rebirth.DiscoveredBiomes"] = "-1" });
-            EpicMMOSystem.LevelSystem.Instance.ResetLevel();
+            EpicMMOSystem.LevelSystem.Instance.terminalSetLevel(1);
             UI.EchoShop.Close();
             InventoryGui.instance.Hide();
             Me.UpdateFood(0f, true);

@@ -31,20 +31,36 @@ namespace Rebirth.Integration
             return new EpicMmoBridge(type);
         }
 
+        private MethodInfo Method(string name) =>
+            _type?.GetMethod(name, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
+
+        /// <summary>Calls the mod's method; parameters past args take their defaults.</summary>
         private object Call(string method, params object[] args)
         {
             var target = _instance();
-            return target == null ? null : _type.GetMethod(method)?.Invoke(target, args);
+            var m = Method(method);
+            return target == null || m == null ? null
+                : m.Invoke(target, m.GetParameters().Select((p, i) => i < args.Length ? args[i] : p.DefaultValue).ToArray());
         }
 
         public bool Available => _instance() != null;
-        public bool CanReset => _type?.GetMethod("ResetLevel") != null && _type.GetMethod("ResetPoints") != null;
-        public int Level => Call("GetLevel") as int? ?? 0;
-        public long Exp => Call("GetExp") as long? ?? 0;
-        public long NeedExp => Call("GetNeedExp") as long? ?? 0;
-        public void AddExp(long xp) { if (xp > 0) Call("AddExp", xp); }
-        public long LoseExp(double share) => Call("RemoveExp", (long)Math.Floor(Exp * Math.Max(0, Math.Min(1, share)))) as long? ?? 0;
-        public void ResetToLevelOne() => Call("ResetLevel");
-        public void ResetPoints() => Call("ResetPoints");
+        public bool CanReset => Method("terminalSetLevel") != null && Method("ResetAllParameter") != null;
+        public int Level => Call("getLevel") as int? ?? 0;
+        public long Exp => Call("getCurrentExp") as long? ?? 0;
+        public long NeedExp => Call("getNeedExp") as long? ?? 0;
+        /// <summary>The mod takes an int; a release whose AddExp also takes noxpMulti is told to add the XP as it is.</summary>
+        public void AddExp(long xp) { if (xp > 0) Call("AddExp", (int)Math.Min(int.MaxValue, xp), true); }
+
+        /// <summary>The mod has no public way to take XP, so the share goes through its setCurrentExp.</summary>
+        public long LoseExp(double share)
+        {
+            long exp = Exp, lost = (long)Math.Floor(exp * Math.Max(0, Math.Min(1, share)));
+            if (lost <= 0 || Method("setCurrentExp") == null) return 0;
+            Call("setCurrentExp", exp - lost);
+            return lost;
+        }
+
+        public void ResetToLevelOne() => Call("terminalSetLevel", 1);
+        public void ResetPoints() => Call("ResetAllParameter");
     }
 }

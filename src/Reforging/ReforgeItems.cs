@@ -21,7 +21,7 @@ namespace Rebirth.Reforging
             ItemDrop.ItemData.ItemType.Legs, ItemDrop.ItemData.ItemType.Shoulder
         };
 
-        private static MethodInfo _rarity;
+        private static MethodInfo _hasRarity, _rarity;
         private static bool _looked;
 
         public static bool CanReforge(ItemDrop.ItemData item) =>
@@ -39,10 +39,13 @@ namespace Rebirth.Reforging
             if (!_looked)
             {
                 _looked = true;
-                _rarity = AppDomain.CurrentDomain.GetAssemblies().Select(a => a.GetType("EpicLoot.MagicItems", false))
-                    .FirstOrDefault(t => t != null)?.GetMethod("GetRarity", new[] { typeof(ItemDrop.ItemData) });
+                var type = AppDomain.CurrentDomain.GetAssemblies().Select(a => a.GetType("EpicLoot.ItemDataExtensions", false))
+                    .FirstOrDefault(t => t != null);
+                _hasRarity = type?.GetMethod("HasRarity", new[] { typeof(ItemDrop.ItemData) });
+                _rarity = type?.GetMethod("GetRarity", new[] { typeof(ItemDrop.ItemData) });
             }
-            return _rarity?.Invoke(null, new object[] { item }) as int? ?? -1;
+            var args = new object[] { item };
+            return _hasRarity != null && _rarity != null && (bool)_hasRarity.Invoke(null, args) ? Convert.ToInt32(_rarity.Invoke(null, args)) : -1;
         }
 
         /// <summary>Echoes for the next level, or -1 at the cap.</summary>

@@ -1,8 +1,8 @@
 /*
- * Stand-in for the EpicMMO mod, which can't be had here; written from the calls the plugin's
- * bridge makes. A level and XP that AddExp raises through the levels, each level needing more;
- * points that each level grants and that the character spends; a reset to level 1 and a refund of
- * the points spent.
+ * Stand-in for the EpicMMO mod, which can't be had here: its level system under the mod's own
+ * names. A level and XP that AddExp raises through the levels, each level needing more; points
+ * that each level grants, spent in the mod's own window; a reset of the spent points, and the
+ * console's level setting, which also gives the points back.
  */
 using System;
 
@@ -10,56 +10,41 @@ namespace EpicMMOSystem
 {
     public class LevelSystem
     {
-        public const int PointsPerLevel = 5;
+        private const int PointsPerLevel = 5;
         public static LevelSystem Instance { get; } = new LevelSystem();
 
-        private int _level = 1;
+        private int _level = 1, _freePoints, _spentPoints;
         private long _exp;
-        public int FreePoints { get; private set; }
-        public int SpentPoints { get; private set; }
 
-        public int GetLevel() => _level;
-        public long GetExp() => _exp;
-        /// <summary>XP the current level needs to reach the next.</summary>
-        public long GetNeedExp() => 100L * _level * _level;
+        public int getLevel() => _level;
+        public long getCurrentExp() => _exp;
+        /// <summary>The XP that the level addLvl levels above the current one needs to reach the next.</summary>
+        public long getNeedExp(int addLvl = 0) => 100L * (_level + addLvl) * (_level + addLvl);
+        private void setCurrentExp(long value) => _exp = value;
 
-        public void AddExp(long xp)
+        public void AddExp(int exp)
         {
-            _exp += Math.Max(0, xp);
-            while (_exp >= GetNeedExp())
+            _exp += Math.Max(0, exp);
+            while (_exp >= getNeedExp())
             {
-                _exp -= GetNeedExp();
+                _exp -= getNeedExp();
                 _level++;
-                FreePoints += PointsPerLevel;
+                _freePoints += PointsPerLevel;
             }
         }
 
-        /// <summary>Takes up to xp of the XP toward the next level; returns what it took.</summary>
-        public long RemoveExp(long xp)
+        public void ResetAllParameter()
         {
-            long taken = Math.Min(_exp, Math.Max(0, xp));
-            _exp -= taken;
-            return taken;
+            _freePoints += _spentPoints;
+            _spentPoints = 0;
         }
 
-        public void SpendPoints(int points)
+        public void terminalSetLevel(int value)
         {
-            int n = Math.Min(points, FreePoints);
-            FreePoints -= n;
-            SpentPoints += n;
-        }
-
-        public void ResetLevel()
-        {
-            _level = 1;
+            _level = value;
             _exp = 0;
-            FreePoints = SpentPoints = 0;
-        }
-
-        public void ResetPoints()
-        {
-            FreePoints += SpentPoints;
-            SpentPoints = 0;
+            _freePoints = (value - 1) * PointsPerLevel;
+            _spentPoints = 0;
         }
     }
 }
