@@ -30,8 +30,6 @@ namespace Example
         public static void Start(string configPath, bool client = false, bool epicMmo = true, bool epicLoot = false)
         {
             Paths.ConfigPath = configPath;
-            if (epicMmo) Assembly.Load("EpicMMO");
-            if (_epicLoot = epicLoot) Assembly.Load("EpicLoot");
             ZDOMan.instance = new ZDOMan();
             ZRoutedRpc.instance = new ZRoutedRpc(ServerPeer, ServerPeer);
             _prefabs = new GameObject("Prefabs");
@@ -44,10 +42,23 @@ namespace Example
             game.m_playerPrefab = PlayerPrefab();
             ZNetScene.instance.m_prefabs.Add(Torch());
 
-            var plugin = new GameObject("BepInEx_Manager").AddComponent<Plugin>();
+            var manager = new GameObject("BepInEx_Manager");
+            _epicLoot = epicLoot;
+            foreach (var mod in new[] { epicMmo ? "EpicMMO" : null, epicLoot ? "EpicLoot" : null }.Where(m => m != null))
+                foreach (var t in Assembly.Load(mod).GetTypes().Where(t => t.IsSubclassOf(typeof(BaseUnityPlugin)))) manager.AddComponent(t);
+            manager.AddComponent<Plugin>();
+            LoadScene();
             Engine.Tick(Frame);                       // Start: Plugin.Start, Game.Start
             if (client) Join();
             SpawnPlayer();
+        }
+
+        /// <summary>The world's scene loads: the game's HUD wakes (mods add their parts to it), then Jotunn makes its GUI root.</summary>
+        public static void LoadScene()
+        {
+            if (Hud.instance != null) UnityEngine.Object.Destroy(Hud.instance.gameObject);
+            new GameObject("Hud").AddComponent<Hud>();
+            GUIManager.SceneLoaded();
         }
 
         /// <summary>Joins the server in this process as a client (this process becomes another peer), or becomes the server again.</summary>
@@ -163,10 +174,10 @@ namespace Example
             for (float t = 0; t < seconds; t += Frame) Engine.Tick(Frame);
         }
 
-        /// <summary>What is on screen: every visible text, the XP bar, then the messages since the last look.</summary>
+        /// <summary>What is on screen: every visible text of the game's HUD and Jotunn's GUI, and the XP bar.</summary>
         public static string Screen()
         {
-            var lines = GUIManager.Instance.CustomGUIFront.GetComponentsInChildren<Component>()
+            var lines = new[] { Hud.instance.m_rootObject, GUIManager.CustomGUIFront }.SelectMany(g => g.GetComponentsInChildren<Component>())
                 .Select(c => c is Button b ? $"[{Label(b)}]{(b.interactable ? "" : " (disabled)")}"
                     : c is Text t && !(t.transform.parent?.GetComponent<Button>() != null) ? Plain(t.text)
                     : c is Image && c.gameObject.name == "XpBarFill" ? $"XP bar {((RectTransform)c.transform).sizeDelta.x:0} of {((RectTransform)c.transform.parent).sizeDelta.x:0} px"
@@ -180,7 +191,7 @@ namespace Example
 
         public static bool Click(string label, int nth = 1)
         {
-            var button = GUIManager.Instance.CustomGUIFront.GetComponentsInChildren<Button>()
+            var button = GUIManager.CustomGUIFront.GetComponentsInChildren<Button>()
                 .Where(b => string.Equals(Label(b), label, StringComparison.OrdinalIgnoreCase)).Skip(nth - 1).FirstOrDefault();
             if (button == null || !button.interactable) return false;
             button.onClick.Invoke();

@@ -28,7 +28,7 @@ namespace Rebirth.Tests
             Assert.DoesNotContain("[Echo Shop]", Host.Screen());
             var screen = W.Tab("Level Up");
             Assert.Contains("[Stats]\n[Level Up]\n[Flask]\n[Rebirth]\n[Reforge]\n[Merchant]\n[Grave]", screen);
-            var window = Jotunn.Managers.GUIManager.Instance.CustomGUIFront.GetComponentsInChildren<UnityEngine.RectTransform>().First(r => r.gameObject.name == "EchoShop");
+            var window = Jotunn.Managers.GUIManager.CustomGUIFront.GetComponentsInChildren<UnityEngine.RectTransform>().First(r => r.gameObject.name == "EchoShop");
             Assert.Equal(760f * RebirthConfig.ShopScale.Value, window.sizeDelta.x, 3);
             Assert.True(Host.Click("+"));
             Assert.Contains("5 → 6", Host.Screen());
@@ -214,15 +214,14 @@ namespace Rebirth.Tests
             RebirthConfig.HudAlwaysVisible.Value = false;
             W.Run("givexp 50");
             Assert.Contains("XP bar 180 of 360 px", Host.Screen());
-            var xp = typeof(Plugin).GetProperty("Xp");
-            var saved = Plugin.Xp;
-            try
-            {
-                xp.SetValue(null, null);
-                W.Run("wait 0.1");
-                Assert.DoesNotContain("XP bar", Host.Screen());
-            }
-            finally { xp.SetValue(null, saved); }
+            Assert.DoesNotContain("Lvl 1", Host.Screen());
+            RebirthConfig.CompactXpBar.Value = false;
+            Host.LoadScene();
+            W.Run("wait 0.1");
+            Assert.Contains("Lvl 1\n50 / 100", Host.Screen());
+            Assert.DoesNotContain("XP bar", Host.Screen());
+            RebirthConfig.CompactXpBar.Value = true;
+            Host.LoadScene();
         }
-}
+    }
 }

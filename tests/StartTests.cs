@@ -20,7 +20,7 @@ namespace Rebirth.Tests
             Assert.NotNull(Plugin.Xp);
             Assert.True(Plugin.Xp.Available);
             Assert.Equal(10, Jotunn.Managers.CommandManager.Instance.CustomCommands.Count);
-            Assert.Equal(21, HarmonyLib.Harmony.GetAllPatchedMethods().Count());
+            Assert.Equal(21, HarmonyLib.Harmony.GetAllPatchedMethods().Count(m => HarmonyLib.Harmony.GetPatchInfo(m).Owners.Contains(Plugin.Guid)));
             Assert.NotNull(Plugin.Instance.GetComponent<Income.BiomeDiscovery>());
             Assert.NotNull(Plugin.Instance.GetComponent<UI.EchoHud>());
         }

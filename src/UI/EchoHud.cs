@@ -2,7 +2,8 @@
  * The Echoes panel (Echoes, debt, flask charges) at HudPosition from the bottom-right corner,
  * shown always with HudAlwaysVisible, else while the inventory or the shop is open and for a few
  * seconds after the wallet changes; and, with CompactXpBar, a thin bar at XpBarPosition from the
- * top centre showing the XP system's progress to its next level.
+ * top centre showing the XP system's progress to its next level, in place of EpicMMO's own bar.
+ * Both are built whenever Jotunn's GUI root becomes available.
  */
 using Jotunn.Managers;
 using UnityEngine;
@@ -22,10 +23,20 @@ namespace Rebirth.UI
 
         private void Awake()
         {
+            GUIManager.OnCustomGUIAvailable += Build;
+            Wallet.Changed += () => _until = Time.time + ShowFor;
+        }
+
+        /// <summary>
+        /// Builds the panel and the bar under Jotunn's GUI root, which each scene makes anew; with
+        /// CompactXpBar the bar EpicMMO put under the game's HUD is hidden until a restart.
+        /// </summary>
+        private void Build()
+        {
             var gui = GUIManager.Instance;
             var corner = new Vector2(1f, 0f);
             var pos = RebirthConfig.HudPosition.Value;
-            _panel = gui.CreateText("", gui.CustomGUIFront.transform, corner, corner, pos, gui.AveriaSerifBold, 18,
+            _panel = gui.CreateText("", GUIManager.CustomGUIFront.transform, corner, corner, pos, gui.AveriaSerifBold, 18,
                 Color.white, true, Color.black, 220f, 70f, false);
             _panel.name = "EchoHud";
             _text = _panel.GetComponent<Text>();
@@ -40,7 +51,7 @@ namespace Rebirth.UI
             track.anchorMin = track.anchorMax = top;
             track.anchoredPosition = RebirthConfig.XpBarPosition.Value;
             track.sizeDelta = new Vector2(width, 6f);
-            track.SetParent(gui.CustomGUIFront.transform);
+            track.SetParent(GUIManager.CustomGUIFront.transform);
             _bar.AddComponent<Image>().color = new Color(0f, 0f, 0f, RebirthConfig.XpBarBackgroundAlpha.Value);
             var fill = new GameObject("XpBarFill", typeof(RectTransform));
             fill.AddComponent<Image>().color = new Color(0.62f, 0.86f, 1f);
@@ -48,12 +59,14 @@ namespace Rebirth.UI
             _fill.SetParent(track);
             _bar.SetActive(false);
 
-            Wallet.Changed += () => _until = Time.time + ShowFor;
+            if (RebirthConfig.CompactXpBar.Value && Hud.instance != null)
+                Hud.instance.m_rootObject.transform.Find("ExpPanel(Clone)")?.gameObject.SetActive(false);
         }
 
         private void Update()
         {
             EchoShop.Update();
+            if (_panel == null) return;
             var st = Wallet.State;
             bool show = Wallet.Ready && (RebirthConfig.HudAlwaysVisible.Value || InventoryGui.IsVisible() || EchoShop.IsOpen || Time.time < _until);
             if (_panel.activeSelf != show) _panel.SetActive(show);

@@ -30,10 +30,10 @@ namespace Rebirth.UI
 
         public static void Open()
         {
-            if (IsOpen) return;
+            if (IsOpen || GUIManager.CustomGUIFront == null) return;
             var gui = GUIManager.Instance;
             float scale = RebirthConfig.ShopScale.Value;
-            _window = gui.CreateWoodpanel(gui.CustomGUIFront.transform, Mid, Mid, Vector2.zero, 760f * scale, 440f * scale, true);
+            _window = gui.CreateWoodpanel(GUIManager.CustomGUIFront.transform, Mid, Mid, Vector2.zero, 760f * scale, 440f * scale, true);
             _window.name = "EchoShop";
             _header = gui.CreateText("", _window.transform, Mid, Mid, new Vector2(0f, 190f * scale), gui.AveriaSerifBold, 20,
                 new Color(1f, 0.82f, 0.45f), true, Color.black, 700f * scale, 30f, false).GetComponent<Text>();
@@ -75,11 +75,11 @@ namespace Rebirth.UI
         internal static void Update()
         {
             if (IsOpen && (Input.GetKeyDown(KeyCode.Escape) || Player.m_localPlayer == null || Player.m_localPlayer.IsDead())) Close();
-            bool show = InventoryGui.IsVisible() && Wallet.Ready;
+            bool show = InventoryGui.IsVisible() && Wallet.Ready && GUIManager.CustomGUIFront != null;
             if (show && _toggle == null)
             {
                 var gui = GUIManager.Instance;
-                _toggle = gui.CreateButton("Echo Shop", gui.CustomGUIFront.transform, new Vector2(0.5f, 0f), new Vector2(0.5f, 0f), new Vector2(0f, 40f), 140f, 34f);
+                _toggle = gui.CreateButton("Echo Shop", GUIManager.CustomGUIFront.transform, new Vector2(0.5f, 0f), new Vector2(0.5f, 0f), new Vector2(0f, 40f), 140f, 34f);
                 _toggle.GetComponent<Button>().onClick.AddListener(() => { if (IsOpen) Close(); else Open(); });
             }
             else if (!show && _toggle != null)

@@ -104,12 +104,22 @@ namespace Jotunn.Managers
         public GameObject GetPrefab(string name) => ZNetScene.instance?.GetPrefab(name) ?? ObjectDB.instance?.GetItemPrefab(name);
     }
 
-    /// <summary>Builds UI GameObjects under the front canvas.</summary>
+    /// <summary>Builds UI GameObjects; the front root and the fonts exist once a scene with the game's GUI has loaded.</summary>
     public class GUIManager
     {
         public static GUIManager Instance { get; } = new GUIManager();
-        public Font AveriaSerifBold { get; } = new Font { name = "AveriaSerifLibre-Bold" };
-        public GameObject CustomGUIFront { get; } = new GameObject("CustomGUIFront", typeof(RectTransform));
+        public static GameObject CustomGUIFront { get; private set; }
+        public static event Action OnCustomGUIAvailable;
+        public Font AveriaSerifBold { get; private set; }
+
+        /// <summary>What Jotunn does when a scene with the game's GUI has loaded: a new front root, the fonts, then OnCustomGUIAvailable.</summary>
+        public static void SceneLoaded()
+        {
+            if (CustomGUIFront != null) UnityEngine.Object.Destroy(CustomGUIFront);
+            CustomGUIFront = new GameObject("CustomGUIFront", typeof(RectTransform));
+            Instance.AveriaSerifBold = new Font { name = "AveriaSerifLibre-Bold" };
+            OnCustomGUIAvailable?.Invoke();
+        }
 
         private static GameObject Ui(string name, Transform parent, Vector2 anchorMin, Vector2 anchorMax, Vector2 position, float width, float height)
         {

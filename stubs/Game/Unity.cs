@@ -277,6 +277,7 @@ namespace UnityEngine
         public Vector3 forward => Vector3.forward;
         public int childCount => children.Count;
         public Transform GetChild(int i) => children[i];
+        public Transform Find(string n) => children.FirstOrDefault(c => c.gameObject.name == n);
 
         public void SetParent(Transform p)
         {

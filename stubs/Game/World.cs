@@ -177,6 +177,20 @@ public class TombStone : MonoBehaviour
     }
 }
 
+/// <summary>The game's HUD; Awake builds its root, under which mods put their own parts.</summary>
+public class Hud : MonoBehaviour
+{
+    public static Hud instance;
+    public GameObject m_rootObject;
+
+    private void Awake()
+    {
+        instance = this;
+        m_rootObject = new GameObject("hudroot", typeof(RectTransform));
+        m_rootObject.transform.SetParent(transform);
+    }
+}
+
 public class Fireplace : MonoBehaviour
 {
     public GameObject m_enabledObject;
@@ -267,7 +281,7 @@ public class InventoryGui : MonoBehaviour
         m_currentContainer = container;
         if (_panel != null) Destroy(_panel);
         var gui = GUIManager.Instance;
-        _panel = gui.CreateWoodpanel(gui.CustomGUIFront.transform, Vector2.zero, Vector2.zero, Vector2.zero, 600, 400, false);
+        _panel = gui.CreateWoodpanel(GUIManager.CustomGUIFront.transform, Vector2.zero, Vector2.zero, Vector2.zero, 600, 400, false);
         var player = Player.m_localPlayer;
         string Name(ItemDrop.ItemData i) => Localization.instance.Localize(i.m_shared.m_name);
         string Items(Inventory inv) => string.Join(", ", inv.GetAllItems().Select(i => $"{Name(i)} x{i.m_stack}{(i.m_equipped ? " (equipped)" : "")}"));
