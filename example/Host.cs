@@ -40,6 +40,8 @@ namespace Example
             BuildObjectDB();
             var game = main.AddComponent<Game>();
             game.m_playerPrefab = PlayerPrefab();
+            game.m_profile = new PlayerProfile(CharacterFile(configPath), "Player", 1);
+            game.m_profile.Load();
             ZNetScene.instance.m_prefabs.Add(Torch());
 
             var manager = new GameObject("BepInEx_Manager");
@@ -52,6 +54,10 @@ namespace Example
             if (client) Join();
             SpawnPlayer();
         }
+
+        /// <summary>The character's file, in "characters" beside the config folder.</summary>
+        public static string CharacterFile(string configPath) =>
+            System.IO.Path.Combine(System.IO.Path.GetDirectoryName(System.IO.Path.GetFullPath(configPath)), "characters", "Player.txt");
 
         /// <summary>The world's scene loads: the game's HUD wakes (mods add their parts to it), then Jotunn makes its GUI root.</summary>
         public static void LoadScene()
@@ -264,7 +270,7 @@ namespace Example
             var rest = string.Join(" ", w.Skip(1));
             switch (w[0].ToLowerInvariant())
             {
-                case "quit": return false;
+                case "quit": Game.instance.SavePlayerProfile(true); return false;
                 case "press":
                     var keys = w.Skip(1).Select(k => Enum.TryParse(k, true, out KeyCode c) ? c : KeyCode.None).ToArray();
                     if (keys.Length == 0 || keys.Contains(KeyCode.None)) Out("press <key> [<key> ...]: keys are Unity key names, e.g. press H, press Tab");

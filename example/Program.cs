@@ -1,5 +1,6 @@
 /*
- * Starts the plugin in a stand-in world and reads typed lines until the input ends or "quit".
+ * Starts the plugin in a stand-in world and reads typed lines until the input ends or "quit", when
+ * the game saves the character.
  * Arguments: [config folder] [--client] [--no-epicmmo] [--epicloot].
  */
 using System.Linq;
@@ -15,6 +16,7 @@ namespace Example
             Host.Out("Ready. Verbs: press <key>, click <label> [#n], screen, look, use, altuse, kill <prefab> [stars], die, biome <name>, wait <s>, quit; anything else is a console command.");
             string line;
             while ((line = System.Console.ReadLine()) != null && Host.Run(line)) { }
+            if (line == null) Game.instance.SavePlayerProfile(true);
         }
     }
 }

@@ -1,5 +1,4 @@
 // Jobs 1 to 4: the plugin loads, its settings, its catalog files and the character's state.
-using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Example;
@@ -15,7 +14,7 @@ namespace Rebirth.Tests
         [Fact]
         public void PluginLoadsWithEveryPatchAndSetsXpOnStart()
         {
-            Assert.Contains(W.StartLog, l => l.EndsWith("Einherjar 0.4.0 loaded"));
+            Assert.Contains(W.StartLog, l => l.EndsWith($"{Plugin.Name} {Plugin.Version} loaded"));
             Assert.DoesNotContain(W.StartLog, l => l.Contains("skipped"));
             Assert.NotNull(Plugin.Xp);
             Assert.True(Plugin.Xp.Available);
@@ -95,26 +94,27 @@ namespace Rebirth.Tests
         }
 
         [Fact]
-        public void SavedStateLoadsClampedAndOldUpgradesAreRefundedOnce()
+        public void TheCharacterFileLoadsClampedAndOldUpgradesAreRefundedOnce()
         {
             W.Fresh();
-            var data = W.Me.m_customData;
-            data.Clear();
-            data["Rebirth.Attr.Might"] = "40";
-            data["Rebirth.FlaskLeft"] = "99";
-            data["Rebirth.Vigor"] = "2";
+            var file = Host.CharacterFile(W.Dir);
+            Directory.CreateDirectory(Path.GetDirectoryName(file));
+            File.WriteAllLines(file, new[] { "Rebirth.Attr.Might=40", "Rebirth.FlaskLeft=99", "Rebirth.Vigor=2", "Rebirth.Debt=1000" });
+            Game.instance.GetPlayerProfile().Load();
             Host.SpawnPlayer();
             var st = Wallet.State;
             Assert.Equal(30, st.Attrs[(int)Attr.Might]);
             Assert.Equal(10, st.FreePoints);
             Assert.Equal(st.MaxCharges(RebirthConfig.Settings), st.FlaskLeft);
-            Assert.Contains(W.Messages, m => m.StartsWith("Upgrades refunded:"));
-            Assert.Equal(st.Echoes.ToString(), W.Me.m_customData["Rebirth.Echoes"]);
+            var refund = long.Parse(W.Messages.Single(m => m.StartsWith("Upgrades refunded:")).Split(' ')[2]);
+            Assert.Equal(1000 - refund, st.Debt);
+            Game.instance.SavePlayerProfile(true);
+            Assert.Contains("Rebirth.Migrated=1", File.ReadAllLines(file));
             W.Messages.Clear();
+            Game.instance.GetPlayerProfile().Load();
             Host.SpawnPlayer();
             Assert.DoesNotContain(W.Messages, m => m.StartsWith("Upgrades refunded:"));
-            W.Run("give 7");
-            Assert.Equal(st.Echoes + 7, long.Parse(W.Me.m_customData["Rebirth.Echoes"]));
+            Assert.Equal(1000 - refund, Wallet.State.Debt);
         }
     }
 }

@@ -13,7 +13,7 @@ namespace Rebirth.Tests
 {
     public static class W
     {
-        public static readonly string Dir = Path.Combine(Path.GetTempPath(), "rebirth-tests-" + Guid.NewGuid().ToString("N"));
+        public static readonly string Dir = Path.Combine(Path.GetTempPath(), "rebirth-tests-" + Guid.NewGuid().ToString("N"), "config");
         public static readonly List<string> Log = new List<string>(), Messages = new List<string>(), Console = new List<string>(), Out = new List<string>();
 
         static W()

@@ -6,6 +6,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
 using Jotunn.Managers;
@@ -42,25 +43,53 @@ public static class Utils
     public static string GetPrefabName(GameObject go) => go.name.Replace("(Clone)", "");
 }
 
+/// <summary>The character, kept in a text file: its custom data, one key=value a line.</summary>
 public class PlayerProfile
 {
-    private readonly string _name;
+    private readonly string _file, _name;
     private readonly long _id;
     /// <summary>The character's saved custom data; every spawn of this character shares it.</summary>
     public readonly Dictionary<string, string> m_customData = new Dictionary<string, string>();
-    public PlayerProfile(string name, long id) { _name = name; _id = id; }
+    public PlayerProfile(string filename, string name, long id) { _file = filename; _name = name; _id = id; }
     public string GetName() => _name;
     public long GetPlayerID() => _id;
+
+    public bool Load()
+    {
+        m_customData.Clear();
+        if (!File.Exists(_file)) return false;
+        foreach (var line in File.ReadAllLines(_file).Where(l => l.Contains('=')))
+            m_customData[line.Substring(0, line.IndexOf('=')).Trim()] = line.Substring(line.IndexOf('=') + 1).Trim();
+        return true;
+    }
+
+    public bool Save()
+    {
+        Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(_file)));
+        File.WriteAllLines(_file, m_customData.OrderBy(kv => kv.Key, StringComparer.Ordinal).Select(kv => kv.Key + "=" + kv.Value));
+        return true;
+    }
 }
 
 public class Game : MonoBehaviour
 {
     public static Game instance;
     public GameObject m_playerPrefab;
-    public PlayerProfile m_profile = new PlayerProfile("Player", 1);
+    public PlayerProfile m_profile;
+    /// <summary>The game saves the character every half hour of play, and at logout.</summary>
+    private const float SaveInterval = 1800f;
+    private float _saveTimer;
     private void Awake() => instance = this;
     private void Start() { }
     public PlayerProfile GetPlayerProfile() => m_profile;
+    public void SavePlayerProfile(bool setLogoutPoint) => m_profile.Save();
+
+    private void Update()
+    {
+        if ((_saveTimer += Time.deltaTime) < SaveInterval) return;
+        _saveTimer = 0;
+        SavePlayerProfile(false);
+    }
 
     /// <summary>Spawns the local player from the profile, as entering the world does.</summary>
     public Player SpawnPlayer(Vector3 position)
