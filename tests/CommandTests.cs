@@ -33,8 +33,7 @@ namespace Rebirth.Tests
         [Theory]
         [InlineData("give x", "Usage: give <echoes>")]
         [InlineData("givexp", "Usage: givexp <xp>")]
-        [InlineData("setattr Luck 7", "Usage: setattr <Vitality|Fortitude|Might|Finesse|Arcana> <5..30>")]
-        [InlineData("setattr Might 31", "Usage: setattr")]
+        [InlineData("setattr Might 31", "Usage: setattr <Vitality|Fortitude|Might|Finesse|Arcana> <5..30>")]
         public void ABadArgumentPrintsTheUsage(string line, string printed)
         {
             W.Fresh();

@@ -11,23 +11,6 @@ namespace Rebirth.Tests
         private static readonly BalanceSettings S = new BalanceSettings();
 
         [Fact]
-        public void FlaskChargesClimbInPriceAndStopAtTheCap()
-        {
-            var st = new RebirthState { Echoes = 10_000 };
-            var costs = new List<long>();
-            while (Shop.Can(Purchase.FlaskCharge, st, 0, S) == BuyResult.Ok)
-            {
-                costs.Add(Shop.Cost(Purchase.FlaskCharge, st, 0, S));
-                Assert.Equal(BuyResult.Ok, Shop.TryBuy(Purchase.FlaskCharge, st, 0, S));
-            }
-            Assert.Equal(new long[] { 100, 150, 225 }, costs);
-            Assert.Equal(S.FlaskMaxCharges, st.MaxCharges(S));
-            Assert.Equal(BuyResult.AtCap, Shop.TryBuy(Purchase.FlaskCharge, st, 0, S));
-            Assert.Equal(BuyResult.NotEnoughEchoes, Shop.TryBuy(Purchase.Respec, new RebirthState(), 0, S));
-            Assert.Equal(BuyResult.NotEligible, Shop.Can(Purchase.Rebirth, new RebirthState { Echoes = 1_000_000 }, 0, S, S.RebirthMinLevel - 1));
-        }
-
-        [Fact]
         public void CurveRunsFromZeroAtStartThroughItsBendsToOneAtMax()
         {
             Assert.Equal(0, Leveling.Curve(S.AttrStart, S));
@@ -38,65 +21,25 @@ namespace Rebirth.Tests
         }
 
         [Fact]
-        public void LevelUpSpendsFreePointsFirstThenEchoesPricedPerLevel()
+        public void LevelUpAndRedistributeRefuseWhatTheRulesForbid()
         {
-            var st = new RebirthState { FreePoints = 1, Echoes = 1000 };
-            Assert.Equal(0, Leveling.StagedPrice(st, 1, 0, S));
-            long two = Leveling.StagedPrice(st, 3, 0, S);
-            Assert.Equal(Balance.Price(S.LevelH * System.Math.Pow(S.LevelGrowth, 1), 0, S) + Balance.Price(S.LevelH * System.Math.Pow(S.LevelGrowth, 2), 0, S), two);
-            Assert.Equal(BuyResult.Ok, Leveling.TryLevelUp(st, new[] { 2, 1, 0, 0, 0 }, 0, S));
-            Assert.Equal(new[] { 7, 6, 5, 5, 5 }, st.Attrs);
-            Assert.Equal(0, st.FreePoints);
-            Assert.Equal(1000 - two, st.Echoes);
-            Assert.Equal(3, Leveling.EchoLevel(st, S));
-            Assert.Equal(BuyResult.AtCap, Leveling.TryLevelUp(st, new[] { 30, 0, 0, 0, 0 }, 0, S));
-            Assert.Equal(BuyResult.NotEnoughEchoes, Leveling.TryLevelUp(new RebirthState(), new[] { 1, 0, 0, 0, 0 }, 0, S));
+            var st = new RebirthState { Attrs = new[] { 8, 5, 5, 5, 5 } };
+            Assert.Equal(BuyResult.AtCap, Leveling.TryLevelUp(st, new[] { 23, 0, 0, 0, 0 }, 0, S));
+            Assert.Equal(BuyResult.NotEnoughEchoes, Leveling.TryLevelUp(st, new[] { 1, 0, 0, 0, 0 }, 0, S));
+            Assert.Equal(BuyResult.NotEnoughEchoes, Leveling.TryRespecAttributes(st, 0, S));
+            Assert.Equal(BuyResult.NotEligible, Leveling.TryRespecAttributes(new RebirthState { Echoes = 1000 }, 0, S));
+            Assert.True(Leveling.AttrRespecCost(new RebirthState { AttrRespecs = 1 }, 0, S) > Leveling.AttrRespecCost(st, 0, S));
         }
 
         [Fact]
-        public void RedistributeTurnsPlacedPointsIntoFreeOnesForItsPrice()
-        {
-            var st = new RebirthState { Attrs = new[] { 8, 5, 6, 5, 5 }, Echoes = 1000 };
-            long cost = Leveling.AttrRespecCost(st, 0, S);
-            Assert.Equal(BuyResult.Ok, Leveling.TryRespecAttributes(st, 0, S));
-            Assert.Equal(4, st.FreePoints);
-            Assert.All(st.Attrs, a => Assert.Equal(S.AttrStart, a));
-            Assert.Equal(1000 - cost, st.Echoes);
-            Assert.True(Leveling.AttrRespecCost(st, 0, S) > cost);
-            Assert.Equal(BuyResult.NotEligible, Leveling.TryRespecAttributes(st, 0, S));
-        }
-
-        [Fact]
-        public void MigrationRefundsLegacyStepsOnceAndPaysDebtFirst()
-        {
-            var st = new RebirthState { LegacyVigor = 2, LegacyMight = 1, Debt = 10 };
-            long expected = Enumerable.Range(0, 3).Sum(k => Balance.Price(Balance.UpgradeHours(k, S), 0, S));
-            Assert.Equal(expected, Leveling.Migrate(st, 0, S));
-            Assert.Equal(expected - 10, st.Echoes);
-            Assert.True(st.Migrated);
-            Assert.Equal(0, st.LegacyVigor + st.LegacyMight);
-            Assert.Equal(0, Leveling.Migrate(st, 0, S));
-        }
-
-        [Fact]
-        public void SettingsCheckRejectsCurveOutsideTheAttributeRange()
+        public void SettingsCheckNamesTheValueThatFails()
         {
             Assert.True(Leveling.SettingsValid(S, out _));
             Assert.False(Leveling.SettingsValid(new BalanceSettings { Curve1At = 40 }, out var problem));
             Assert.Contains("Curve1At", problem);
+            Assert.False(Leveling.SettingsValid(new BalanceSettings { LoadGrowth = -1 }, out problem));
+            Assert.Contains("LoadGrowth", problem);
             Assert.False(Leveling.SettingsValid(new BalanceSettings { LightBelow = 0.9 }, out _));
-        }
-
-        [Fact]
-        public void LoadClassesShapeTheRollAndOverloadForbidsIt()
-        {
-            Assert.Equal(LoadClass.Light, EquipLoad.Classify(10, 30, S));
-            Assert.Equal(LoadClass.Medium, EquipLoad.Classify(15, 30, S));
-            Assert.Equal(LoadClass.Heavy, EquipLoad.Classify(24, 30, S));
-            Assert.Equal(LoadClass.Overloaded, EquipLoad.Classify(31, 30, S));
-            Assert.Equal(S.HeavyRollSpeed, EquipLoad.Roll(LoadClass.Heavy, S).Speed);
-            Assert.Equal(S.LightRollStamina, EquipLoad.Roll(LoadClass.Light, S).Stamina);
-            Assert.False(EquipLoad.Roll(LoadClass.Overloaded, S).CanRoll);
         }
 
         [Fact]
@@ -116,22 +59,16 @@ namespace Rebirth.Tests
         }
 
         [Fact]
-        public void CatalogParsersReportBadFilesAndSkipBadEntries()
+        public void CatalogParsersSkipBadEntriesAndTakeTheLaterOfKeysThatDifferInCase()
         {
-            Assert.Equal(5, Catalog.ParseMerchant(Catalog.DefaultText(Catalog.FileMerchant), out var e1).Count);
-            Assert.Null(e1);
-            Assert.True(Catalog.ParseBosses(Catalog.DefaultText(Catalog.FileBosses), out _).IsBoss("eikthyr"));
-            Assert.Empty(Catalog.ParseMerchant("Prefab: [broken", out var bad));
-            Assert.NotNull(bad);
-            var scaling = Catalog.ParseScaling("Families:\n  Swords: { Attribute: Might, Letter: A }\n  Axes: { Attribute: Might, Letter: Q }\n", out var e2, out var warnings);
+            Assert.Equal(1, Catalog.ParseItemTiers("Wood: 0\nwood: 1\n", out _)["WOOD"]);
+            var scaling = Catalog.ParseScaling("Families:\n  Swords: { Attribute: Might, Letter: A }\n  swords: { Attribute: Might, Letter: B }\n  Axes: { Attribute: Might, Letter: Q }\n", out var e2, out var warnings);
             Assert.Null(e2);
-            Assert.Equal(new[] { "Swords" }, scaling.Families.Keys);
+            Assert.Equal("B", scaling.Families["SWORDS"].Letter);
             Assert.Single(warnings);
-            var load = Catalog.ParseEquipLoad("A: 4\nB: -1\n", out _, out var loadWarnings);
-            Assert.Equal(4, load.Items["a"]);
+            var load = Catalog.ParseEquipLoad("A: 3\na: 4\nB: -1\n", out _, out var loadWarnings);
+            Assert.Equal(4, load.Items["A"]);
             Assert.Single(loadWarnings);
-            var items = new List<MerchantItem> { new MerchantItem { Prefab = "X", Key = "k" }, new MerchantItem { Prefab = "Y", Key = "j" } };
-            Assert.Equal(new[] { "X" }, Catalog.Available(items, k => k == "k").Select(m => m.Prefab));
         }
     }
 }

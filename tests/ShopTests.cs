@@ -77,16 +77,18 @@ namespace Rebirth.Tests
         }
 
         [Fact]
-        public void FlaskTabBuysChargesAndPotencyUpToTheirCaps()
+        public void FlaskTabFollowsTheWalletAndBuysChargesAndPotencyUpToTheirCaps()
         {
-            W.Fresh(100_000);
-            W.Tab("Flask");
-            while (Host.Click("Buy", 1)) { }
+            W.Fresh();
+            Assert.Contains("[Buy] (disabled)", W.Tab("Flask"));
+            W.Run("give 100000");
+            Assert.Contains("Echo Shop   100,000 Echoes", Host.Screen());
+            var spent = new System.Collections.Generic.List<long>();
+            for (long before = Wallet.State.Echoes; Host.Click("Buy", 1); before = Wallet.State.Echoes) spent.Add(before - Wallet.State.Echoes);
+            Assert.Equal(new long[] { 100, 150, 225 }, spent.Take(3));
             Assert.Equal(S.FlaskMaxCharges, Wallet.State.MaxCharges(S));
             Assert.Equal(S.MaxPotencySteps, Wallet.State.PotencySteps);
             Assert.Equal(2, Host.Screen().Split('\n').Count(l => l == "[Max] (disabled)"));
-            W.Fresh();
-            Assert.Contains("[Buy] (disabled)", W.Tab("Flask"));
         }
 
         [Fact]
@@ -201,8 +203,9 @@ namespace Rebirth.Tests
             W.Fresh(1234);
             Assert.DoesNotContain("Echoes", Host.Screen());
             Wallet.State.Debt = 5;
-            W.Run("give 1");
-            Assert.Contains("1,234 Echoes\nDebt 4\nFlask 3/3", Host.Screen());
+            Wallet.Save();
+            W.Run("");
+            Assert.Contains("1,234 Echoes\nDebt 5\nFlask 3/3", Host.Screen());
             W.Run("wait 6");
             Assert.DoesNotContain("Echoes", Host.Screen());
             W.Run("press Tab");

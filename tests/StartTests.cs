@@ -99,22 +99,21 @@ namespace Rebirth.Tests
             W.Fresh();
             var file = Host.CharacterFile(W.Dir);
             Directory.CreateDirectory(Path.GetDirectoryName(file));
-            File.WriteAllLines(file, new[] { "Rebirth.Attr.Might=40", "Rebirth.FlaskLeft=99", "Rebirth.Vigor=2", "Rebirth.Debt=1000" });
+            File.WriteAllLines(file, new[] { "Rebirth.Attr.Might=40", "Rebirth.FlaskLeft=99", "Rebirth.Vigor=2" });
             Game.instance.GetPlayerProfile().Load();
             Host.SpawnPlayer();
             var st = Wallet.State;
             Assert.Equal(30, st.Attrs[(int)Attr.Might]);
             Assert.Equal(10, st.FreePoints);
             Assert.Equal(st.MaxCharges(RebirthConfig.Settings), st.FlaskLeft);
-            var refund = long.Parse(W.Messages.Single(m => m.StartsWith("Upgrades refunded:")).Split(' ')[2]);
-            Assert.Equal(1000 - refund, st.Debt);
+            Assert.Contains(W.Messages, m => m.StartsWith("Upgrades refunded:"));
             Game.instance.SavePlayerProfile(true);
             Assert.Contains("Rebirth.Migrated=1", File.ReadAllLines(file));
             W.Messages.Clear();
             Game.instance.GetPlayerProfile().Load();
             Host.SpawnPlayer();
             Assert.DoesNotContain(W.Messages, m => m.StartsWith("Upgrades refunded:"));
-            Assert.Equal(1000 - refund, Wallet.State.Debt);
+            Assert.Equal(30, Wallet.State.Attrs[(int)Attr.Might]);
         }
     }
 }

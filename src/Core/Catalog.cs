@@ -122,21 +122,29 @@ BlackMarble: 5
         public static BossList ParseBosses(string text, out string error) =>
             Read(text, () => new BossList(), out error);
 
+        /// <summary>A copy that ignores case; of two keys that differ only in case the later wins.</summary>
+        private static Dictionary<string, T> IgnoreCase<T>(IEnumerable<KeyValuePair<string, T>> pairs)
+        {
+            var r = new Dictionary<string, T>(StringComparer.OrdinalIgnoreCase);
+            foreach (var kv in pairs) r[kv.Key] = kv.Value;
+            return r;
+        }
+
         public static Dictionary<string, int> ParseItemTiers(string text, out string error) =>
-            new Dictionary<string, int>(Read(text, () => new Dictionary<string, int>(), out error), StringComparer.OrdinalIgnoreCase);
+            IgnoreCase(Read(text, () => new Dictionary<string, int>(), out error));
 
         public static ScalingFile ParseScaling(string text, out string error, out List<string> warnings)
         {
             var w = warnings = new List<string>();
             var file = Read(text, () => new ScalingFile(), out error);
             Dictionary<string, ScalingRule> Keep(Dictionary<string, ScalingRule> rules, bool family) =>
-                new Dictionary<string, ScalingRule>((rules ?? new Dictionary<string, ScalingRule>()).Where(kv =>
+                IgnoreCase((rules ?? new Dictionary<string, ScalingRule>()).Where(kv =>
                 {
                     bool ok = kv.Value != null && (kv.Value.Letter == null ? !family : WeaponScaling.IsLetter(kv.Value.Letter))
                               && (kv.Value.Attribute != null || !family) && (kv.Value.Tier ?? 0) >= 0;
                     if (!ok) w.Add($"{kv.Key} skipped: a rule needs a letter out of SABCDE-{(family ? " and an attribute" : "")} and no negative tier.");
                     return ok;
-                }), StringComparer.OrdinalIgnoreCase);
+                }));
             return new ScalingFile { Families = Keep(file.Families, true), Overrides = Keep(file.Overrides, false) };
         }
 

@@ -19,7 +19,7 @@ namespace Rebirth.Core
                 : s.LevelH <= 0 || s.LevelGrowth < 1 ? "LevelH must be positive and LevelGrowth at least 1"
                 : s.ReqBase < 0 || s.ReqPerTier < 0 || s.TwoHandFactor <= 0 || s.ScaleMax < 0 ? "ReqBase, ReqPerTier, TwoHandFactor and ScaleMax must not be negative"
                 : s.UnderReqDamage <= 0 || s.UnderReqStamina <= 0 || s.UnderReqBlock <= 0 ? "the UnderReq factors must be positive"
-                : s.LoadBase <= 0 || s.LoadGrowth < 0 ? "LoadBase must be positive"
+                : s.LoadBase <= 0 || s.LoadGrowth < 0 ? "LoadBase must be positive and LoadGrowth not negative"
                 : !(0 < s.LightBelow && s.LightBelow < s.HeavyFrom) ? "LightBelow must be positive and below HeavyFrom"
                 : null;
             return problem == null;

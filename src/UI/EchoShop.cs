@@ -1,9 +1,10 @@
 /*
  * The Echo Shop window: a wood panel ShopScale x 760 x 440 px built with Jotunn's GUIManager, a
  * header with the Echoes, one button per registered tab in registration order, and the chosen
- * tab built into the content area. Refresh rebuilds that content from the current state. The
- * player opens and closes it from a button shown while the inventory is open, or closes it with
- * Escape; closing raises Closed.
+ * tab built into the content area. Refresh rebuilds that content from the current state, and the
+ * open window follows every change of the wallet on the next frame. The player opens and closes
+ * it from a button shown while the inventory is open, or closes it with Escape; closing raises
+ * Closed.
  */
 using System;
 using System.Collections.Generic;
@@ -21,6 +22,10 @@ namespace Rebirth.UI
         private static RectTransform _content;
         private static Text _header;
         private static int _current;
+        /// <summary>Set when the wallet changes; the open window is rebuilt on the next frame.</summary>
+        private static bool _stale;
+
+        static EchoShop() => Wallet.Changed += () => _stale = true;
 
         public static event Action Closed;
 
@@ -65,16 +70,18 @@ namespace Rebirth.UI
         public static void Refresh()
         {
             if (!IsOpen) return;
+            _stale = false;
             var st = Wallet.State;
             _header.text = $"Echo Shop   {st.Echoes:N0} Echoes" + (st.Debt > 0 ? $"   <color=#ff6060>debt {st.Debt:N0}</color>" : "");
             for (int i = _content.childCount - 1; i >= 0; i--) UnityEngine.Object.Destroy(_content.GetChild(i).gameObject);
             if (Tabs.Count > 0) Tabs[Math.Min(_current, Tabs.Count - 1)].Build(_content);
         }
 
-        /// <summary>Per frame: the toggle button shows while the inventory is open; Escape closes the shop.</summary>
+        /// <summary>Per frame: the toggle button shows while the inventory is open; Escape closes the shop; a changed wallet rebuilds it.</summary>
         internal static void Update()
         {
             if (IsOpen && (Input.GetKeyDown(KeyCode.Escape) || Player.m_localPlayer == null || Player.m_localPlayer.IsDead())) Close();
+            if (_stale) Refresh();
             bool show = InventoryGui.IsVisible() && Wallet.Ready && GUIManager.CustomGUIFront != null;
             if (show && _toggle == null)
             {

@@ -57,13 +57,10 @@ namespace BepInEx.Logging
 
     public class ManualLogSource
     {
-        public string SourceName { get; }
-        public ManualLogSource(string name) { SourceName = name; }
-        private void Log(string level, object data) => Logger.Output($"[{level,-7}:{SourceName,10}] {data}");
+        private readonly string _name;
+        public ManualLogSource(string name) { _name = name; }
+        private void Log(string level, object data) => Logger.Output($"[{level,-7}:{_name,10}] {data}");
         public void LogInfo(object data) => Log("Info", data);
-        public void LogWarning(object data) => Log("Warning", data);
-        public void LogError(object data) => Log("Error", data);
-        public void LogDebug(object data) => Log("Debug", data);
     }
 }
 
@@ -72,14 +69,12 @@ namespace BepInEx.Configuration
     public class ConfigDescription
     {
         public string Description { get; }
-        public object[] Tags { get; }
-        public ConfigDescription(string description, object acceptableValues = null, params object[] tags) { Description = description; Tags = tags; }
+        public ConfigDescription(string description, object acceptableValues = null, params object[] tags) { Description = description; }
     }
 
     public class SettingChangedEventArgs : EventArgs
     {
-        public ConfigEntryBase ChangedSetting { get; }
-        public SettingChangedEventArgs(ConfigEntryBase e) { ChangedSetting = e; }
+        public SettingChangedEventArgs(ConfigEntryBase e) { }
     }
 
     public abstract class ConfigEntryBase

@@ -341,7 +341,6 @@ public class Player : Humanoid
     private Vector3 _rollFrom;
 
     public float GetMaxStamina() => m_maxStamina;
-    public float GetStamina() => m_stamina;
     public float GetMaxEitr() => m_maxEitr;
     public bool InCutscene() => false;
     public bool IsTeleporting() => false;

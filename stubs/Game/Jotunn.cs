@@ -33,9 +33,7 @@ namespace Jotunn.Utils
     [AttributeUsage(AttributeTargets.Class)]
     public class NetworkCompatibilityAttribute : Attribute
     {
-        public CompatibilityLevel EnforceModOnClients { get; }
-        public VersionStrictness EnforceSameVersion { get; }
-        public NetworkCompatibilityAttribute(CompatibilityLevel level, VersionStrictness strictness) { EnforceModOnClients = level; EnforceSameVersion = strictness; }
+        public NetworkCompatibilityAttribute(CompatibilityLevel level, VersionStrictness strictness) { }
     }
 }
 
@@ -135,7 +133,7 @@ namespace Jotunn.Managers
         {
             var go = Ui("Text", parent, anchorMin, anchorMax, position, width, height);
             var t = go.AddComponent<Text>();
-            t.text = text; t.font = font; t.fontSize = fontSize; t.color = color;
+            t.text = text; t.color = color;
             return go;
         }
 

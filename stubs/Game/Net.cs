@@ -27,7 +27,7 @@ public struct ZDOID : IEquatable<ZDOID>
 
 public static class ZDOVars
 {
-    public const string s_owner = "owner", s_ownerName = "ownerName", s_items = "items", s_playerID = "playerID", s_playerName = "playerName";
+    public const string s_owner = "owner", s_ownerName = "ownerName", s_items = "items", s_playerID = "playerID";
 }
 
 public class ZDO
@@ -39,18 +39,15 @@ public class ZDO
     private T Get<T>(string key, T def) => _values.TryGetValue(key, out var v) && v is T t ? t : def;
     public void Set(string key, long v) => _values[key] = v;
     public void Set(string key, int v) => _values[key] = v;
-    public void Set(string key, float v) => _values[key] = v;
     public void Set(string key, bool v) => _values[key] = v;
     public void Set(string key, string v) => _values[key] = v;
     public void Set(string key, byte[] v) => _values[key] = v;
     public long GetLong(string key, long def = 0) => Get(key, def);
     public int GetInt(string key, int def = 0) => Get(key, def);
-    public float GetFloat(string key, float def = 0) => Get(key, def);
     public bool GetBool(string key, bool def = false) => Get(key, def);
     public string GetString(string key, string def = "") => Get(key, def);
     public byte[] GetByteArray(string key, byte[] def = null) => Get(key, def);
     public void SetOwner(long uid) => _owner = uid;
-    public long GetOwner() => _owner;
     public bool IsOwner() => _owner == ZDOMan.GetSessionID();
 }
 
@@ -161,7 +158,6 @@ public class ZPackage
 public class ZRoutedRpc
 {
     public static ZRoutedRpc instance;
-    public const long Everybody = 0;
     private readonly long _server;
     private readonly Dictionary<string, Delegate> _handlers = new Dictionary<string, Delegate>();
 
@@ -187,7 +183,7 @@ public class ZRoutedRpc
     {
         if (!_handlers.TryGetValue(name, out var h)) return;
         var call = new object[] { CurrentPeerID }.Concat(args.Select(a => a is ZPackage p ? new ZPackage(p.GetArray()) : a)).ToArray();
-        Deliver(target == Everybody ? CurrentPeerID : target, () => h.DynamicInvoke(call));
+        Deliver(target, () => h.DynamicInvoke(call));
     }
 
     /// <summary>Runs a call as the target peer.</summary>

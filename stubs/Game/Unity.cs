@@ -203,7 +203,6 @@ namespace UnityEngine
     {
         public IEnumerator Body;
         public float WakeAt;
-        public bool Done;
     }
 
     public class AnimationEvent
@@ -217,7 +216,7 @@ namespace UnityEngine
     {
         public float length { get; }
         public Vector3 averageSpeed { get; }
-        public AnimationEvent[] events { get; set; }
+        public AnimationEvent[] events { get; }
 
         internal AnimationClip(string name, float length, Vector3 averageSpeed, params AnimationEvent[] events)
         {
@@ -399,8 +398,6 @@ namespace UnityEngine
     public static class Debug
     {
         public static Action<string> Output = System.Console.WriteLine;
-        public static void Log(object message) => Output(message?.ToString());
-        public static void LogWarning(object message) => Output(message?.ToString());
         public static void LogException(Exception e) => Output("[Exception] " + e);
     }
 
@@ -461,8 +458,6 @@ namespace UnityEngine.UI
         public string text = "";
         public TextAnchor alignment;
         public bool supportRichText;
-        public Font font;
-        public int fontSize;
     }
 
     public class Image : Graphic { }
@@ -480,7 +475,6 @@ namespace UnityEngine.UI
         {
             private readonly List<Action> _listeners = new List<Action>();
             public void AddListener(Action a) => _listeners.Add(a);
-            public void RemoveAllListeners() => _listeners.Clear();
             public void Invoke() { foreach (var a in _listeners.ToList()) a(); }
         }
 

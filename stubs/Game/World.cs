@@ -138,14 +138,13 @@ public class Heightmap : MonoBehaviour
 public class Container : MonoBehaviour
 {
     public string m_name = "Container";
-    public int m_width = 8, m_height = 4;
     private Inventory m_inventory;
     private ZNetView m_nview;
 
     private void Awake()
     {
         m_nview = GetComponent<ZNetView>();
-        m_inventory = new Inventory(m_name, null, m_width, m_height);
+        m_inventory = new Inventory(m_name, null, 8, 4);
         var saved = m_nview?.GetZDO()?.GetByteArray(ZDOVars.s_items);
         if (saved != null) m_inventory.Load(new ZPackage(saved));
         m_inventory.m_onChanged = Save;
@@ -231,12 +230,10 @@ public class MessageHud : MonoBehaviour
     public static MessageHud instance;
     /// <summary>Every message shown; the host prints them.</summary>
     public static Action<MessageType, string> Shown = (t, m) => System.Console.WriteLine($"[{t}] {m}");
-    public readonly List<string> m_messages = new List<string>();
     private void Awake() => instance = this;
 
     public void ShowMessage(MessageType type, string text)
     {
-        m_messages.Add(text);
         Shown(type, text);
     }
 }
@@ -259,9 +256,8 @@ public class Console : MonoBehaviour
 {
     public static Console instance;
     public static Action<string> Output = System.Console.WriteLine;
-    public static bool s_visible;
     private void Awake() => instance = this;
-    public static bool IsVisible() => s_visible;
+    public static bool IsVisible() => false;
     public void Print(string text) => Output(text);
 
     public bool TryRunCommand(string line)
@@ -274,7 +270,7 @@ public class Console : MonoBehaviour
     }
 }
 
-public static class Menu { public static bool s_visible; public static bool IsVisible() => s_visible; }
+public static class Menu { public static bool IsVisible() => false; }
 public static class TextInput { public static bool IsVisible() => false; }
 public static class StoreGui { public static bool IsVisible() => false; }
 public static class Minimap { public static bool IsOpen() => false; }
@@ -282,12 +278,15 @@ public static class Minimap { public static bool IsOpen() => false; }
 public class Chat : MonoBehaviour
 {
     public static Chat instance;
-    public bool m_focus;
     private void Awake() => instance = this;
-    public bool HasFocus() => m_focus;
+    public bool HasFocus() => false;
 }
 
-/// <summary>The inventory screen: Tab opens and closes it, Escape closes it. Clicking an item equips or unequips it; an open container shows a Take all button.</summary>
+/// <summary>
+/// The inventory screen: Tab opens and closes it, Escape closes it. Each item shows what its
+/// tooltip would: durability, armor and block power. Clicking an item equips or unequips it; an
+/// open container shows a Take all button.
+/// </summary>
 public class InventoryGui : MonoBehaviour
 {
     public static InventoryGui instance;
@@ -313,7 +312,14 @@ public class InventoryGui : MonoBehaviour
         _panel = gui.CreateWoodpanel(GUIManager.CustomGUIFront.transform, Vector2.zero, Vector2.zero, Vector2.zero, 600, 400, false);
         var player = Player.m_localPlayer;
         string Name(ItemDrop.ItemData i) => Localization.instance.Localize(i.m_shared.m_name);
-        string Items(Inventory inv) => string.Join(", ", inv.GetAllItems().Select(i => $"{Name(i)} x{i.m_stack}{(i.m_equipped ? " (equipped)" : "")}"));
+        string Tooltip(ItemDrop.ItemData i) => string.Join(", ", new[]
+        {
+            i.m_shared.m_useDurability ? $"durability {i.m_durability:0}/{i.GetMaxDurability():0}" : null,
+            i.GetArmor() > 0 ? $"armor {i.GetArmor():0.#}" : null,
+            i.GetBlockPower(0f) > 0 ? $"block {i.GetBlockPower(0f):0.#}" : null
+        }.Where(t => t != null));
+        string Items(Inventory inv) => string.Join(", ", inv.GetAllItems().Select(i =>
+            $"{Name(i)} x{i.m_stack}{(i.m_equipped ? " (equipped)" : "")}{(Tooltip(i) != "" ? $" [{Tooltip(i)}]" : "")}"));
         Button Button(string label, Action click)
         {
             var b = gui.CreateButton(label, _panel.transform, Vector2.zero, Vector2.zero, Vector2.zero, 100, 30).GetComponent<Button>();
