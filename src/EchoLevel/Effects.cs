@@ -79,14 +79,15 @@ namespace Rebirth.EchoLevel
         /// <summary>
         /// The roll takes the load's factors: an overload refuses it at Dodge; Stamina scales what
         /// it costs; once it starts, Speed sets how fast its animation plays, Distance scales its
-        /// root motion and Invincible how long after its start the roll's own mortal event may end
-        /// the invincibility.
+        /// root motion, and the player stays invincible for the time at which the roll's clip
+        /// calls OnDodgeMortal times Invincible.
         /// </summary>
         [HarmonyPatch]
         private static class Roll
         {
             private static RollFactors? _roll;
             private static float _start, _invincible;
+            private static bool _playing;
 
             private static RollFactors Factors(Player p)
             {
@@ -111,28 +112,35 @@ namespace Rebirth.EchoLevel
             [HarmonyPrefix, HarmonyPatch(typeof(Player), "UpdateDodge")]
             private static void Before(Player __instance, out bool __state) => __state = __instance.m_dodgeInvincible;
 
+            /// <summary>Where the roll's clip calls OnDodgeMortal, in seconds at speed 1; -1 before its clip plays.</summary>
+            private static float MortalAt(Player p) =>
+                p.m_animator.GetCurrentAnimatorClipInfo(0).SelectMany(c => c.clip.events)
+                    .FirstOrDefault(e => e.functionName == "OnDodgeMortal")?.time ?? -1f;
+
             [HarmonyPostfix, HarmonyPatch(typeof(Player), "UpdateDodge")]
             private static void After(Player __instance, bool __state)
             {
                 if (!Local(__instance)) return;
                 if (!__state && __instance.m_dodgeInvincible)
                 {
-                    var r = Factors(__instance);
-                    _roll = r;
+                    _roll = Factors(__instance);
                     _start = UnityEngine.Time.time;
-                    __instance.m_zanim.SetSpeed((float)r.Speed);
-                    var mortal = __instance.m_animator.GetCurrentAnimatorClipInfo(0)
-                        .SelectMany(c => c.clip.events).FirstOrDefault(e => e.functionName == "OnDodgeMortal");
-                    _invincible = mortal != null ? mortal.time * (float)r.Invincible : -1f;
+                    _invincible = -1f;
+                    _playing = false;
+                    __instance.m_zanim.SetSpeed((float)_roll.Value.Speed);
                 }
-                else if (_roll != null && !__instance.InDodge())
+                if (_roll == null) return;
+                if (__instance.InDodge()) _playing = true;
+                else if (_playing)
                 {
                     _roll = null;
                     __instance.m_dodgeInvincible = false;
                     __instance.m_zanim.SetSpeed(1f);
+                    return;
                 }
-                else if (_roll != null && _invincible >= 0 && UnityEngine.Time.time - _start >= _invincible)
-                    __instance.m_dodgeInvincible = false;
+                float mortal = _invincible < 0 ? MortalAt(__instance) : -1f;
+                if (mortal >= 0) _invincible = mortal * (float)_roll.Value.Invincible;
+                if (_invincible >= 0 && UnityEngine.Time.time - _start >= _invincible) __instance.m_dodgeInvincible = false;
             }
 
             /// <summary>The event comes at the mortal time over Speed; it waits when Invincible asks for longer.</summary>
