@@ -183,7 +183,9 @@ namespace Rebirth.Tests
         {
             W.Fresh(300);
             W.Run("die", "give 100");
-            Assert.Contains("Newest grave  4 item stacks and 300 Echoes", W.Tab("Grave"));
+            var screen = W.Tab("Grave");
+            Assert.Contains("Newest grave  4 item stacks and 300 Echoes", screen);
+            Assert.DoesNotContain("Looking for your grave", screen);
             Assert.True(Host.Click("Recover"));
             Assert.Equal("Grave recovered", W.Last(W.Messages));
             Assert.Equal(4, W.Me.GetInventory().NrOfItems());

@@ -23,7 +23,7 @@ namespace Rebirth.UI
         private static Text _header;
         private static int _current;
         /// <summary>Set when the wallet changes; the open window is rebuilt on the next frame.</summary>
-        private static bool _stale;
+        private static bool _stale, _building;
 
         static EchoShop() => Wallet.Changed += () => _stale = true;
 
@@ -66,15 +66,24 @@ namespace Rebirth.UI
             Closed?.Invoke();
         }
 
-        /// <summary>Rebuilds the header and the chosen tab from the current state.</summary>
+        /// <summary>
+        /// Rebuilds the header and the chosen tab from the current state. A refresh asked for while
+        /// a tab builds (a grave's answer that the server gives at once) waits for the next frame.
+        /// </summary>
         public static void Refresh()
         {
             if (!IsOpen) return;
-            _stale = false;
-            var st = Wallet.State;
-            _header.text = $"Echo Shop   {st.Echoes:N0} Echoes" + (st.Debt > 0 ? $"   <color=#ff6060>debt {st.Debt:N0}</color>" : "");
-            for (int i = _content.childCount - 1; i >= 0; i--) UnityEngine.Object.Destroy(_content.GetChild(i).gameObject);
-            if (Tabs.Count > 0) Tabs[Math.Min(_current, Tabs.Count - 1)].Build(_content);
+            _stale = _building;
+            if (_building) return;
+            _building = true;
+            try
+            {
+                var st = Wallet.State;
+                _header.text = $"Echo Shop   {st.Echoes:N0} Echoes" + (st.Debt > 0 ? $"   <color=#ff6060>debt {st.Debt:N0}</color>" : "");
+                for (int i = _content.childCount - 1; i >= 0; i--) UnityEngine.Object.Destroy(_content.GetChild(i).gameObject);
+                if (Tabs.Count > 0) Tabs[Math.Min(_current, Tabs.Count - 1)].Build(_content);
+            }
+            finally { _building = false; }
         }
 
         /// <summary>Per frame: the toggle button shows while the inventory is open; Escape closes the shop; a changed wallet rebuilds it.</summary>
