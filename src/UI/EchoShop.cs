@@ -22,8 +22,9 @@ namespace Rebirth.UI
         private static RectTransform _content;
         private static Text _header;
         private static int _current;
-        /// <summary>Set when the wallet changes; the open window is rebuilt on the next frame.</summary>
-        private static bool _stale, _building;
+        /// <summary>Set when the wallet changes or a refresh waits; the open window is rebuilt on the next frame.</summary>
+        private static bool _stale;
+        private static bool _building;
 
         static EchoShop() => Wallet.Changed += () => _stale = true;
 

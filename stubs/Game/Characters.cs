@@ -1,6 +1,7 @@
 /*
  * Stand-in for the game's characters and items, which can't be had here: Character, Humanoid and
- * Player with health, stamina, food, carry weight, equipment, rolls and death; items with their
+ * Player with health, stamina, food, carry weight, equipment, death and the roll (queued by Dodge,
+ * started by UpdateDodge, played by the Animator's dodge clip); items with their
  * shared data; an Inventory that keeps items in its grid and saves and loads through a ZPackage.
  * Methods that the plugin patches are not inlined, so the patches reach every caller.
  */
@@ -332,7 +333,6 @@ public class Player : Humanoid
     public float m_dodgeStaminaUsage = 10;
     public bool m_dodgeInvincible;
     private float m_queuedDodgeTimer;
-    private Vector3 m_queuedDodgeDir;
     /// <summary>The roll as the game's animation plays it at speed 1: 0.7 s, 3 m forward, mortal again at 0.4 s.</summary>
     private static readonly AnimationClip DodgeClip = new AnimationClip("dodge", 0.7f, Vector3.forward * (3f / 0.7f),
         new AnimationEvent { time = 0.4f, functionName = "OnDodgeMortal" });
@@ -390,7 +390,6 @@ public class Player : Humanoid
     public void Dodge(Vector3 dodgeDir)
     {
         m_queuedDodgeTimer = 0.5f;
-        m_queuedDodgeDir = dodgeDir;
     }
 
     public bool InDodge() => m_animator != null && m_animator.GetCurrentAnimatorClipInfo(0).Any(c => c.clip == DodgeClip);

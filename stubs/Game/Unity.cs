@@ -1,7 +1,8 @@
 /*
  * Stand-in for the Unity engine, which can't be had here: GameObjects that hold components and
  * children, a frame loop (Engine.Tick) that calls Awake, Start and Update and runs coroutines in
- * game time, Input holding the keys pressed for one frame, and the plain value types.
+ * game time, an Animator that plays a clip with its events and root motion, Input holding the
+ * keys pressed for one frame, and the plain value types.
  */
 using System;
 using System.Collections;

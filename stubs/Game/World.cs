@@ -1,7 +1,8 @@
 /*
  * Stand-in for the rest of the game, which can't be had here: the item and recipe database, the
- * world (global keys, biomes, the player's spawn and respawn), graves and containers, and the
- * screens the plugin asks about (console, menus, chat, inventory, store, map, messages).
+ * character's file, the world (global keys, biomes, the player's spawn and respawn), graves and
+ * containers, the HUD's root, and the screens the plugin asks about (console, menus, chat,
+ * inventory, store, map, messages).
  */
 using System;
 using System.Collections;
