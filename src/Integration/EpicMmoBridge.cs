@@ -4,6 +4,7 @@
  * bridge calls. Without it Available is false and every call does nothing.
  */
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 
@@ -14,6 +15,7 @@ namespace Rebirth.Integration
         private const string TypeName = "EpicMMOSystem.LevelSystem";
         private readonly Func<object> _instance;
         private readonly Type _type;
+        private readonly Dictionary<string, MethodInfo> _methods = new Dictionary<string, MethodInfo>();
 
         private EpicMmoBridge(Type type)
         {
@@ -31,8 +33,10 @@ namespace Rebirth.Integration
             return new EpicMmoBridge(type);
         }
 
+        /// <summary>The mod's method by name, looked up once: the HUD reads the XP every frame.</summary>
         private MethodInfo Method(string name) =>
-            _type?.GetMethod(name, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
+            _methods.TryGetValue(name, out var m) ? m
+                : _methods[name] = _type?.GetMethod(name, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
 
         /// <summary>Calls the mod's method; parameters past args take their defaults.</summary>
         private object Call(string method, params object[] args)

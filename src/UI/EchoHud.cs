@@ -80,7 +80,8 @@ namespace Rebirth.UI
             if (_bar.activeSelf != bar) _bar.SetActive(bar);
             if (bar)
             {
-                float progress = xp.NeedExp > 0 ? System.Math.Min(1f, System.Math.Max(0f, (float)xp.Exp / xp.NeedExp)) : 0f;
+                long need = xp.NeedExp;
+                float progress = need > 0 ? System.Math.Min(1f, System.Math.Max(0f, (float)xp.Exp / need)) : 0f;
                 var track = (RectTransform)_bar.transform;
                 _fill.sizeDelta = new Vector2(track.sizeDelta.x * progress, track.sizeDelta.y);
             }
