@@ -74,8 +74,8 @@ namespace Rebirth.UI
         public static void Refresh()
         {
             if (!IsOpen) return;
-            _stale = _building;
-            if (_building) return;
+            if (_building) { _stale = true; return; }
+            _stale = false;
             _building = true;
             try
             {
