@@ -296,7 +296,7 @@ namespace UnityEngine
 
     public class RectTransform : Transform
     {
-        public Vector2 anchorMin, anchorMax, anchoredPosition, sizeDelta, pivot = new Vector2(0.5f, 0.5f);
+        public Vector2 anchorMin, anchorMax, anchoredPosition, sizeDelta;
 
         internal override void CopyFrom(Transform t)
         {
