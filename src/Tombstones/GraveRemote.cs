@@ -1,12 +1,14 @@
 /*
  * Lets the shrine inspect and recover the player's own grave through the server. Ask sends a query
  * that OnQuery answers with the grave's state, packed by Write. The reply is decoded by Read into
- * Info, and the shop is refreshed. Pull charges the cost up front and remembers it in
- * _paidForPull. The server's OnPull packs the grave and then destroys it, and OnPulled on the
- * client credits the yield and hands over the items, or refunds the charge if the grave is gone.
+ * Info, and the shop is refreshed. Pull charges the cost up front and queues it in _paidForPull.
+ * The server's OnPull packs the grave and then destroys it, and OnPulled on the client takes the
+ * oldest charge, credits the yield and hands over the items, or refunds that charge if the grave
+ * is gone.
  * The handlers are registered on every peer at Game.Start, so the request handlers check IsServer.
  */
 using System;
+using System.Collections.Generic;
 using HarmonyLib;
 using Rebirth.Core;
 using Rebirth.Mark;
@@ -32,9 +34,10 @@ namespace Rebirth.Tombstones
         /// </summary>
         private static ZDOID _asked = ZDOID.None;
         /// <summary>
-        /// The amount charged for the pull still in flight, kept so it can be refunded.
+        /// The amounts charged for the pulls still in flight, oldest first, kept so each reply can
+        /// refund its own.
         /// </summary>
-        private static long _paidForPull;
+        private static readonly Queue<long> _paidForPull = new Queue<long>();
         /// <summary>
         /// When Exists is false only Id is filled. Value is computed on the receiving client from
         /// Items.
@@ -90,7 +93,7 @@ namespace Rebirth.Tombstones
             // If the charge fails, no request is sent.
             if (!Shop.Charge(Wallet.State, cost)) return false;
 
-            _paidForPull = cost;
+            _paidForPull.Enqueue(cost);
             Wallet.Save();
             ZRoutedRpc.instance.InvokeRoutedRPC(PullRpc,
                 new object[] { g.Id, Game.instance.GetPlayerProfile().GetPlayerID() });
@@ -187,12 +190,12 @@ namespace Rebirth.Tombstones
             GraveInfo g = Read(pkg);
             Player player = Player.m_localPlayer;
             RebirthState s = Wallet.State;
+            long paid = _paidForPull.Count > 0 ? _paidForPull.Dequeue() : 0L;
 
             if (!g.Exists || player == null)
             {
-                // A missing grave or an absent player refunds the whole charge.
-                s.Echoes += _paidForPull;      // Refund before anything else can throw.
-                _paidForPull = 0L;
+                // A missing grave or an absent player refunds this pull's whole charge.
+                s.Echoes += paid;      // Refund before anything else can throw.
                 Wallet.Save();
                 if (player != null)
                     player.Message(MessageHud.MessageType.Center, "Your grave is gone");
@@ -201,7 +204,6 @@ namespace Rebirth.Tombstones
                 return;
             }
 
-            _paidForPull = 0L;
             // XP is added only when the ledger accepts the recovery and the grave belongs to the
             // current life.
             if (MarkLedger.TryRecover(s, MarkIds.ToText(g.Id), g.Echoes, g.Xp)
