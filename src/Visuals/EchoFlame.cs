@@ -94,7 +94,7 @@ namespace Rebirth.Visuals
             if (Time.time < _next) return;
             _next = Time.time + 0.5f;
             // Lit while the tomb still holds echoes; out once they are gone.
-            bool lit = _nview != null && _nview.IsValid() && _nview.GetZDO().GetLong("rebirth_echoes", 0L) > 0;
+            bool lit = _nview != null && _nview.IsValid() && _nview.GetZDO().GetLong(Tombstones.TombstonePatches.EchoesKey, 0L) > 0;
             // Created on first need; if Attach returns null, later ticks try again cheaply because
             // Source is cached.
             if (lit && _flame == null) _flame = EchoFlame.Attach(transform, new Vector3(0f, 1.1f, 0f), 0.8f);
