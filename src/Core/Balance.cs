@@ -38,9 +38,8 @@ namespace Rebirth.Core
         public static int WorldTier(IEnumerable<string> globalKeys)
         {
             if (globalKeys == null) return 0;
-            var keys = BossKeys;
             // Each boss key counts once, so a key repeated in globalKeys does not raise the tier.
-            return keys.Count(k => globalKeys.Any(g => string.Equals(g, k, StringComparison.OrdinalIgnoreCase)));
+            return BossKeys.Count(k => globalKeys.Any(g => string.Equals(g, k, StringComparison.OrdinalIgnoreCase)));
         }
 
         /// <summary>
