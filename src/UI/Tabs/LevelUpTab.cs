@@ -143,7 +143,7 @@ namespace Rebirth.UI.Tabs
                       : $"next level <color=#ffd173>{nextCost:N0}</color>",
                   new Vector2(ValueX + 20f, 96f), ValueW + 140f, 15, Color.white, TextAnchor.MiddleRight);
 
-            for (int i = 0; i < 5; i++)
+            for (int i = 0; i < Staged.Length; i++)
             {
                 Attr a = (Attr)i;
                 int idx = i;
@@ -169,19 +169,19 @@ namespace Rebirth.UI.Tabs
 
             // Spend row, then respec its own row beneath.
             float spendY = -90f;
-            // afford is true when points are staged and their price exceeds the wallet; it turns
-            // the price red and disables Confirm.
-            bool afford = staged > 0 && baseCost > w.Echoes;
+            // unaffordable is true when points are staged and their price exceeds the wallet; it
+            // turns the price red and disables Confirm.
+            bool unaffordable = staged > 0 && baseCost > w.Echoes;
             // With nothing staged, the spend row shows the load line from LoadTracker instead of a
             // price.
             Label(content,
                   staged > 0
                       ? paid == 0 ? $"{staged} free point{(staged == 1 ? "" : "s")}"
-                                  : $"{paid} level{(paid == 1 ? "" : "s")} for <color={(afford ? "#ff5a4d" : "#ffd173")}>{baseCost:N0}</color> Echoes"
+                                  : $"{paid} level{(paid == 1 ? "" : "s")} for <color={(unaffordable ? "#ff5a4d" : "#ffd173")}>{baseCost:N0}</color> Echoes"
                       : LoadTracker.Line(LoadTracker.Current(Player.m_localPlayer), LoadTracker.Max()),
                   new Vector2(TextX, spendY), TextW, 17, Color.white, TextAnchor.MiddleLeft);
             Btn(content, "Cancel", 155f, spendY, 80f, staged > 0, () => Array.Clear(Staged, 0, Staged.Length));
-            Btn(content, "Confirm", 245f, spendY, 80f, staged > 0 && !afford, Confirm);
+            Btn(content, "Confirm", 245f, spendY, 80f, staged > 0 && !unaffordable, Confirm);
 
             // Redistribute lives here now, on its own row clear of Level Up.
             long respec = Leveling.AttrRespecCost(w, tier, s);
