@@ -68,11 +68,11 @@ namespace Rebirth.Core
             if (level >= s.ReforgeMaxLevel) return -1;
             // The floor keeps cheap items from being trivially reforged: a q1 value of 10 is
             // replaced by ReforgeMinH × the tier's hourly income × EchoScale when that is larger.
-            double base0 = Math.Max(valueQ1, s.ReforgeMinH * s.IncomePerHour[Balance.ClampTier(itemTier, s)] * s.EchoScale);
+            double baseValue = Math.Max(valueQ1, s.ReforgeMinH * s.IncomePerHour[Balance.ClampTier(itemTier, s)] * s.EchoScale);
             // A negative rarity, a missing table or an index past its end counts as 1.0.
             double rarityF = rarity >= 0 && s.ReforgeRarityFactor != null && rarity < s.ReforgeRarityFactor.Length ? s.ReforgeRarityFactor[rarity] : 1.0;
             // With ReforgeGrowth 1.5, level 2 multiplies the base by 2.25.
-            double cost = base0 * s.ReforgeFactor * Math.Pow(s.ReforgeGrowth, Math.Max(0, level)) * rarityF;
+            double cost = baseValue * s.ReforgeFactor * Math.Pow(s.ReforgeGrowth, Math.Max(0, level)) * rarityF;
             return (long)Math.Round(cost, MidpointRounding.AwayFromZero);
         }
     }
