@@ -214,7 +214,7 @@ namespace Rebirth.Tombstones
             Wallet.Save();
 
             Inventory inv = player.GetInventory();
-            int burst = 0;
+            int dropped = 0;
             foreach (ItemDrop.ItemData item in g.Items.GetAllItems())
             {
                 // Items that do not fit are dropped one unit ahead of the player and one unit up,
@@ -224,11 +224,11 @@ namespace Rebirth.Tombstones
                 ItemDrop.DropItem(item, item.m_stack,
                     player.transform.position + player.transform.forward + Vector3.up,
                     Quaternion.identity);
-                burst++;
+                dropped++;
             }
 
             player.Message(MessageHud.MessageType.Center,
-                burst > 0 ? string.Format("Grave recovered ({0} stacks at your feet)", burst) : "Grave recovered");
+                dropped > 0 ? string.Format("Grave recovered ({0} stacks at your feet)", dropped) : "Grave recovered");
             Forget();
             UI.EchoShop.Refresh();
         }
