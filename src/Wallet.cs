@@ -53,7 +53,7 @@ namespace Rebirth
         }
 
         /// <summary>Replaces the state with a saved snapshot and stores it.</summary>
-        public static void Restore(System.Collections.Generic.IDictionary<string, string> snapshot)
+        public static void Restore(IDictionary<string, string> snapshot)
         {
             _state = RebirthState.FromDictionary(snapshot, RebirthConfig.Settings);
             Save();
